@@ -1,0 +1,11 @@
+using UnityEngine;
+
+namespace FenriRix
+{
+	internal class TaltatroRestfulObject : TaltatroObject
+	{
+		[TaltatroExpose] public int Code = 0;
+		[TaltatroExpose] public TaltatroResultObject Result = null;
+		[TaltatroExpose] public string Ticket = "";
+	}
+}
