@@ -10,6 +10,7 @@ namespace UnityEngine
 	public class Object
 	{
 		public string name { get; set; }
+		internal bool keep;
 
 		public static Object Instantiate(Object original)
 		{
@@ -57,6 +58,7 @@ namespace UnityEngine
 
 		public static void DontDestroyOnLoad(Object target)
 		{
+			target.keep = true;
 		}
 	}
 
@@ -130,7 +132,7 @@ namespace UnityEngine
 
 		public Coroutine StartCoroutine(IEnumerator routine)
 		{
-			Coroutine co = new Coroutine(routine);
+			Coroutine co = new Coroutine(this, routine);
 			if (!co.Step())
 				lock (Host.Lock) Host.coroutines.Add(co);
 			return co;

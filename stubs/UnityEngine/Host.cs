@@ -31,13 +31,14 @@ namespace UnityEngine
 		/// <summary>A game object kept out of the scene, to be cloned with Instantiate.</summary>
 		public static GameObject Prefab(string name) { return new GameObject(name, false); }
 
-		/// <summary>Empties the scene and the game clock, as loading a new scene does.</summary>
+		/// <summary>Loads an empty scene: only objects marked DontDestroyOnLoad, and their coroutines, stay.</summary>
 		public static void Reset()
 		{
 			lock (Lock) {
-				scene.Clear(); destroyed.Clear(); coroutines.Clear(); clicks.Clear(); drawn.Clear();
+				scene.RemoveAll(go => !go.keep);
+				coroutines.RemoveAll(co => !co.owner.gameObject.keep);
+				destroyed.Clear(); clicks.Clear(); drawn.Clear();
 			}
-			Time.clock = 0; Time.deltaTime = 0;
 		}
 
 		/// <summary>Runs one frame of deltaTime seconds of game time: Start, Update, OnGUI, coroutines, OnDestroy.</summary>
@@ -120,8 +121,13 @@ namespace UnityEngine
 		readonly Stack<IEnumerator> stack = new Stack<IEnumerator>();
 		Func<bool> waiting;
 		internal bool done;
+		internal readonly MonoBehaviour owner;
 
-		internal Coroutine(IEnumerator routine) { stack.Push(routine); }
+		internal Coroutine(MonoBehaviour owner, IEnumerator routine)
+		{
+			this.owner = owner;
+			stack.Push(routine);
+		}
 
 		// Runs until the next wait that is not over; true when the coroutine has ended.
 		internal bool Step()

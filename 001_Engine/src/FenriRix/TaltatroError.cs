@@ -98,6 +98,10 @@ namespace FenriRix
 		{
 		}
 
+		public TaltatroError (int code) : this(code, null, null)
+		{
+		}
+
 		public TaltatroError (int code, string appendedMessage) : this(code, appendedMessage, null)
 		{
 		}

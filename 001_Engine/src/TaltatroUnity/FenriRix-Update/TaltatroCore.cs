@@ -19,7 +19,6 @@ namespace FenriRix
 
 			if(mInitialized)
 				return true;
-			mInitialized = true;
 
 #pragma warning disable 0168
 			_unusedMethod ();
@@ -30,6 +29,7 @@ namespace FenriRix
 				TaltatroCore.applicationId = null;
 				return false;
 			}
+			mInitialized = true;
 
 			ApplicationPath = UnityEngine.Application.persistentDataPath;
 

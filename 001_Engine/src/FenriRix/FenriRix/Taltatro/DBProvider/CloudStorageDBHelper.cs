@@ -138,7 +138,7 @@ namespace FenriRix
 
 
                     int i = 0;
-                    foreach (FenriRix.SimpleJson.JsonObject resultObj in resultArray)
+                    foreach (SimpleJson.JsonObject resultObj in resultArray)
                     {
                         TaltatroObject retTaltatroObject;
 

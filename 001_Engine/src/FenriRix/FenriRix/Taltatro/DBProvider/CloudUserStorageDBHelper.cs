@@ -114,7 +114,7 @@ namespace FenriRix
 					resultSize = (resultArray.Count > CloudStorageDBHelper.ROW_LIMITS) ? CloudStorageDBHelper.ROW_LIMITS : resultArray.Count; // API for Get(by key) doesn't parse the query limit.
 
 					int i = 0;
-					foreach (FenriRix.SimpleJson.JsonObject resultObj in resultArray) {
+					foreach (SimpleJson.JsonObject resultObj in resultArray) {
 						TaltatroObject taltatroObject;
 
 						if (type == null)

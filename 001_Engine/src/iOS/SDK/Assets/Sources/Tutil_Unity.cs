@@ -1206,7 +1206,7 @@ namespace FenriRix
 			{
 				MemoryStream os = new MemoryStream();
 				MemoryStream input = new MemoryStream(src);
-				Taltatro.IO.Compression.GZipStream gzs = new Taltatro.IO.Compression.GZipStream(input, Taltatro.IO.Compression.CompressionMode.Decompress);
+				System.IO.Compression.GZipStream gzs = new System.IO.Compression.GZipStream(input, System.IO.Compression.CompressionMode.Decompress);
 
 				byte []buf = new byte[MAX_BUFFER_SIZE];
 				int len;

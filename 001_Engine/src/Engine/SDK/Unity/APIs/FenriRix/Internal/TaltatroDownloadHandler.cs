@@ -2,7 +2,7 @@ using System;
 using UnityEngine;
 using UnityEngine.Networking;
 using System.IO;
-using Taltatro.IO.Compression;
+using System.IO.Compression;
 
 namespace FenriRix
 {
