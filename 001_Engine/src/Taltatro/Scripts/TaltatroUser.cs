@@ -1481,7 +1481,7 @@ namespace FenriRix {
 
 		private static bool autoAnonymousUser = true;
 		
-		private static readonly byte[] KEY = new byte[] {(byte)0x00, (byte)0x00, (byte)0x00, (byte)0x00, (byte)0x00, (byte)0x00, (byte)0x00, (byte)0x00};
+		private static readonly byte[] KEY = new byte[] {(byte)0x54, (byte)0x61, (byte)0x6C, (byte)0x74, (byte)0x61, (byte)0x74, (byte)0x72, (byte)0x6F};
 
 		/// <summary>
 		/// Gets or sets the user unique identifier.

@@ -580,7 +580,10 @@ namespace FenriRix
                     expr = convertArgumentsFormat(expr);
 
                     SimpleJson.JsonObject jcon = new SimpleJson.JsonObject();
-                    jcon.Add((String)expr[1], expr[2]);
+                    if (expr.Count < 3)
+                        jcon.Add("$exists", "ISNOTNULL".Equals(expr[1]));
+                    else
+                        jcon.Add((String)expr[1], expr[2]);
                     jsonSelect.Add((String)expr[0], jcon);
 
                 }
@@ -893,13 +896,13 @@ namespace FenriRix
             TaltatroError error = new TaltatroError();
 
             commands = LinkedListMultimap<String, Object>.clone(commands);
-            commands.remove("delete");
 
             String tableName = TaltatroQuery.getTableName(commands);
             if (tableName == null)
             {
                 return new TaltatroError(TaltatroError.ERROR, "table not found");
             }
+            commands.remove("delete");
 
             commands.put("select", tableName);
 

@@ -285,12 +285,12 @@ namespace FenriRix
 			TaltatroError error = new TaltatroError ();
 
 			commands = LinkedListMultimap<String, Object>.clone (commands);
-			commands.remove ("delete");
 
 			String tableName = TaltatroQuery.getTableName (commands);
 			if (tableName == null || tableName.Length <= 0) {
 				return new TaltatroError(TaltatroError.ERROR, "table not found");
 			}
+			commands.remove ("delete");
 
 			commands.put ("select", tableName);
 
