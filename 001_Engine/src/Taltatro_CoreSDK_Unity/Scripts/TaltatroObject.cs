@@ -679,7 +679,7 @@ namespace FenriRix
 		/// <param name="amount">The amount to be incremented.</param>
 		private TaltatroError operateAtomically(string field, int amount)
 		{
-		    var builder =  TaltatroQuery.Builder.createBuilder().add(field, amount).atomic(this).update(GetType().Name);
+		    var builder =  TaltatroQuery.Builder.createBuilder().add(field, amount).atomic(this).update(getTableName(GetType()));
 		    var dob = mLocalStorage ? builder.localStorage().where(TaltatroDefinition.KEY_JSON_OBJECTID, "$eq", this.ObjectId).build() : builder.cloudStorage().build();
 			return dob.run();
 		}
@@ -1665,7 +1665,7 @@ namespace FenriRix
 	    public delegate void TaltatroObjectDelegate<T, V>(T param1, V param2, TaltatroError error);
 
         private Dictionary<string, object> mTaltatroObjectValueSet = new Dictionary<string, object>();
-        private TaltatroPermission mPermission = new TaltatroPermission();
+        private TaltatroPermission mPermission;
         private int hashCodeForTaltatroObject = 0;
 	}
 }
