@@ -64,7 +64,7 @@ namespace FenriRix
 			if (clazz != null)
 			{
 				sb.Append("CREATE TABLE IF NOT EXISTS T")
-					.AppendFormat("{0:X08}{1:X08}", tableName.GetHashCode(), ReflectiveFieldHelper.GetHashCodeByType(clazz));
+					.AppendFormat("{0:X08}{1:X08}", Utils.GetStableHashCode(tableName), ReflectiveFieldHelper.GetHashCodeByType(clazz));
 			}
 			else
 			{
@@ -210,7 +210,7 @@ namespace FenriRix
 			if (realType != null) {
 				string tableName = ReflectiveFieldHelper.getTableName(realType);
 				sb.Append(" FROM T")
-					.AppendFormat("{0:X08}{1:X08}", tableName.GetHashCode(), ReflectiveFieldHelper.GetHashCodeByType(realType));
+					.AppendFormat("{0:X08}{1:X08}", Utils.GetStableHashCode(tableName), ReflectiveFieldHelper.GetHashCodeByType(realType));
 			}
 			else sb.Append(" FROM ").Append(quoteName(selectArrayEl0));
 
@@ -853,7 +853,7 @@ namespace FenriRix
 			else
 			{
 				var first = true;
-				type = type.ToUpper();
+				type = type.TrimStart('$').ToUpper();
 
 				foreach (var o in TaltatroConditionHelper.getValue(cond))
 				{
@@ -1019,7 +1019,7 @@ namespace FenriRix
 				if ((formatTableName == null) || (formatTableName.Length == 0)) formatTableName = realType.Name;
 
 				tableName = new StringBuilder("T")
-					.AppendFormat("{0:X08}{1:X08}", formatTableName.GetHashCode(), ReflectiveFieldHelper.GetHashCodeByType(realType))
+					.AppendFormat("{0:X08}{1:X08}", Utils.GetStableHashCode(formatTableName), ReflectiveFieldHelper.GetHashCodeByType(realType))
 					.ToString();
 			}
 			else {
@@ -1041,8 +1041,8 @@ namespace FenriRix
 				escapeSql(obj.ObjectId),
 				TaltatroDateUtils.toIso8601(obj.CreationTime),
 				TaltatroDateUtils.toIso8601(obj.ModifiedTime),
-				obj.Permission == null ? "" : escapeSql(obj.Permission.toJson().ToString()),
-				obj.GetType().Name
+				obj.Permission == null ? "{}" : escapeSql(obj.Permission.toJson().ToString()),
+				obj.GetType() == typeof(TaltatroObject) ? className : obj.GetType().Name
 			);
 
 			Type type = obj.GetType();
@@ -1087,7 +1087,7 @@ namespace FenriRix
 						}
 
 						JsonObject insertJson = new JsonObject();
-						insertJson.Add(TaltatroDefinition.KEY_JSON_DATA_TYPE, subObj.GetType().Name);
+						insertJson.Add(TaltatroDefinition.KEY_JSON_DATA_TYPE, subObj.GetType() == typeof(TaltatroObject) ? subObj.TableName : subObj.GetType().Name);
 						insertJson.Add(TaltatroDefinition.KEY_JSON_OBJECTID, subObj.ObjectId);
 
 						sb.AppendFormat(", {0}", quoteName(peMember.Name));
@@ -1133,7 +1133,7 @@ namespace FenriRix
 						}
 
 						JsonObject insertJson = new JsonObject();
-						insertJson.Add(TaltatroDefinition.KEY_JSON_DATA_TYPE, subObj.GetType().Name);
+						insertJson.Add(TaltatroDefinition.KEY_JSON_DATA_TYPE, subObj.GetType() == typeof(TaltatroObject) ? subObj.TableName : subObj.GetType().Name);
 						insertJson.Add(TaltatroDefinition.KEY_JSON_OBJECTID, subObj.ObjectId);
 
 						sb.AppendFormat(", {0}", quoteName(key));
@@ -1175,7 +1175,7 @@ namespace FenriRix
 				string formatTableName = ReflectiveFieldHelper.getTableName(realType);
 				if ((formatTableName == null) || (formatTableName.Length == 0)) formatTableName = realType.Name;
 				tableName = new StringBuilder("T")
-					.AppendFormat("{0:X08}{1:X08}", formatTableName.GetHashCode(), ReflectiveFieldHelper.GetHashCodeByType(realType))
+					.AppendFormat("{0:X08}{1:X08}", Utils.GetStableHashCode(formatTableName), ReflectiveFieldHelper.GetHashCodeByType(realType))
 					.ToString();
 			}
 			else {
@@ -1268,7 +1268,7 @@ namespace FenriRix
 						}
 
 						JsonObject insertJson = new JsonObject();
-						insertJson.Add(TaltatroDefinition.KEY_JSON_DATA_TYPE, subObj.GetType().Name);
+						insertJson.Add(TaltatroDefinition.KEY_JSON_DATA_TYPE, subObj.GetType() == typeof(TaltatroObject) ? subObj.TableName : subObj.GetType().Name);
 						insertJson.Add(TaltatroDefinition.KEY_JSON_OBJECTID, subObj.ObjectId);
 
 						sb.AppendFormat(", {0}", quoteName(prefixName + peMember.Name));
@@ -1311,7 +1311,7 @@ namespace FenriRix
 						}
 
 						JsonObject insertJson = new JsonObject();
-						insertJson.Add(TaltatroDefinition.KEY_JSON_DATA_TYPE, subObj.GetType().Name);
+						insertJson.Add(TaltatroDefinition.KEY_JSON_DATA_TYPE, subObj.GetType() == typeof(TaltatroObject) ? subObj.TableName : subObj.GetType().Name);
 						insertJson.Add(TaltatroDefinition.KEY_JSON_OBJECTID, subObj.ObjectId);
 
 						sb.AppendFormat(", {0}", quoteName(prefixName + key));
@@ -1356,7 +1356,7 @@ namespace FenriRix
 						}
 
 						JsonObject insertJson = new JsonObject();
-						insertJson.Add(TaltatroDefinition.KEY_JSON_DATA_TYPE, type.Name);
+						insertJson.Add(TaltatroDefinition.KEY_JSON_DATA_TYPE, type == typeof(TaltatroObject) ? taltatroObject.TableName : type.Name);
 						insertJson.Add(TaltatroDefinition.KEY_JSON_OBJECTID, taltatroObject.ObjectId);
 						processed = SimpleJson.SimpleJson.SerializeObject(insertJson);
 					}

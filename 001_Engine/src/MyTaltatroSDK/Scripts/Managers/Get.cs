@@ -308,7 +308,7 @@ namespace FenriRix
             {
                 sb.Append(name);
             }
-            return sb.ToString().GetHashCode();
+            return Utils.GetStableHashCode(sb.ToString());
         }
 
         public static InternalValueType[] GetFieldsAndProperties(Type type)

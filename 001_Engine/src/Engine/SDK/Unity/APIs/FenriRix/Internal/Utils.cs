@@ -38,6 +38,17 @@ namespace FenriRix
 			return EncryptHelper.ByteArrayToString(ba);
 		}
 
+		/// <summary>
+		/// A hash of the string that stays the same from run to run, for names kept on disk.
+		/// </summary>
+		public static int GetStableHashCode(string str)
+		{
+			int hash = 17;
+			foreach (char c in str)
+				hash = unchecked(hash * 31 + c);
+			return hash;
+		}
+
 		public static bool checkAppId()
 		{
 			string appId = TaltatroCore.applicationId;
