@@ -98,7 +98,7 @@ public class CloudTests
 	{
 		string otherId;
 		string other = Cloud.OtherUser(out otherId);
-		TaltatroUser me = TaltatroUser.getCurrentUser();
+		TaltatroUser me = UnityMain.Sync(() => TaltatroUser.getCurrentUser());
 		Hand secret = NewHand("secret", 1);
 		secret.Permission = new TaltatroPermission();
 		secret.Permission.setUserReadPermission(me == null ? "" : me.ObjectId, true);
