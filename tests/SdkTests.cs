@@ -61,6 +61,7 @@ public class SdkTests
 		Thread.Sleep(200);
 		Assert.True(stopped >= 3);
 		Assert.Equal(stopped, Volatile.Read(ref count));
+		Assert.False(background.hasTask("timer"));
 	}
 
 	[Fact]

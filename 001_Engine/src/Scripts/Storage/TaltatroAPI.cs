@@ -37,7 +37,7 @@ public class TaltatroRESTfulAPIDefinition
 	//cloudcache URL 
 	public static readonly string DROICLOUDCACHE = PREFIX  + "/cloudcache"+ API_VERSION;
 
-	public static readonly string FILE_SERVICE = "/droifu/" + API_VERSION + "/file";
+	public static readonly string FILE_SERVICE = "/droifu" + API_VERSION + "/file";
 
 	public static readonly string APP_GET_PREFERNCE = DROIAPPS + API_VERSION + "/preference";
 	//NETWORK META

@@ -1046,6 +1046,8 @@ namespace FenriRix
 			}
 			if (data != null) {
 				mWeaklyData.Target = data;
+				if (filePath != null)
+					filePath.Append (path);
 				if (!LocalStorage)
 					TaltatroFileCacheManager.sharedInstance().refresh(MD5, ObjectId, Name, Size);
 			}
@@ -1078,7 +1080,7 @@ namespace FenriRix
 		internal static string generateCachedFileName(string name, string id, string objectId, bool isLocalStorage)
 		{
 			string applicationPath = TaltatroCore.ApplicationPath;
-			string path = Path.Combine(applicationPath, string.Format("files/{0:X}/{1:X}-{2}{3}", objectId.GetHashCode (), id.GetHashCode () , name, isLocalStorage ? "l" : ""));
+			string path = Path.Combine(applicationPath, string.Format("files/{0:X}/{1:X}-{2}{3}", Utils.GetStableHashCode (objectId), Utils.GetStableHashCode (id), name, isLocalStorage ? "l" : ""));
 			Directory.CreateDirectory(Path.GetDirectoryName (path));
 			return path;
 		}

@@ -100,6 +100,7 @@ public class TaltatroTaskDispatcher //thread controller and task center
 			TaltatroTaskData task = mmIdTaskmappingTable[taskId];
 			if(task == null) return true;
 			task.Cancelled = true;
+			mmIdTaskmappingTable.Remove(taskId);
 			bool ret = true;
 			int i = mmTaskQueue.IndexOfValue(task);
 			if(i>=0)
