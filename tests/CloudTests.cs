@@ -20,10 +20,7 @@ public class CloudTests
 
 	static List<Hand> Query(TaltatroQuery.Builder builder)
 	{
-		TaltatroError error = new TaltatroError();
-		IList found = UnityMain.Sync(() => builder.build().runQuery(error));
-		Assert.True(error.isOk(), error.ToString());
-		return found.Cast<Hand>().ToList();
+		return UnityMain.Query<Hand>(builder);
 	}
 
 	[Fact]

@@ -41,7 +41,7 @@ public class FileTests
 		bool saved = false;
 		UnityMain.RunCoroutine(file.saveCoroutine((ok, error) => saved = ok, (position, size) => progress.Add(position)));
 		Assert.True(saved);
-		Assert.Equal(5000, progress.Last());
+		UnityMain.OnMain(() => { }, () => progress.Count > 0 && progress.Last() == 5000);
 		Assert.Equal(32, file.MD5.Length);
 		Assert.False(string.IsNullOrEmpty(file.Fid));
 		Assert.True(file.hasUrl());

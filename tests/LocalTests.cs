@@ -41,10 +41,7 @@ public class LocalTests
 
 	static List<Chip> Run(TaltatroQuery.Builder builder)
 	{
-		TaltatroError error = new TaltatroError();
-		IList found = UnityMain.Sync(() => builder.build().runQuery(error));
-		Assert.True(error.isOk(), error.ToString());
-		return found.Cast<Chip>().ToList();
+		return UnityMain.Query<Chip>(builder);
 	}
 
 	[Fact]

@@ -1,6 +1,8 @@
 using System;
 using System.Collections;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Linq;
 using System.Diagnostics;
 using System.IO;
 using System.Threading;
@@ -80,6 +82,15 @@ static class UnityMain
 			Volatile.Write(ref over, 1);
 			finished.Wait();
 		}
+	}
+
+	/// <summary>Runs the query from this thread and returns what it found; its error fails the test.</summary>
+	public static List<T> Query<T>(FenriRix.TaltatroQuery.Builder builder)
+	{
+		TaltatroError error = new TaltatroError();
+		IList found = Sync(() => builder.build().runQuery(error));
+		Xunit.Assert.True(error.isOk(), error.ToString());
+		return found.Cast<T>().ToList();
 	}
 
 	/// <summary>Starts the coroutine from a script on the main thread and runs frames until it ends.</summary>
