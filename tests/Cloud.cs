@@ -66,6 +66,7 @@ public class Hand : TaltatroObject
 	[TaltatroExpose] public bool Won;
 	[TaltatroExpose] public DateTime PlayedAt;
 	[TaltatroExpose] public List<string> Cards;
+	[TaltatroExpose] public List<int> Bets;
 	[TaltatroExpose] public Dictionary<string, object> Notes;
 	[TaltatroExpose] public Hand Split;
 	[TaltatroExpose] public TaltatroReferenceObject Table;

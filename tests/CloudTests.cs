@@ -15,7 +15,7 @@ public class CloudTests
 	static Hand NewHand(string player, int points)
 	{
 		return new Hand { Player = player, Points = points, Ratio = 0.5, Won = true, PlayedAt = new DateTime(2026, 12, 1, 20, 30, 0, DateTimeKind.Utc),
-			Cards = new List<string> { "ace", "king" }, Notes = new Dictionary<string, object> { { "table", "7" } } };
+			Cards = new List<string> { "ace", "king" }, Bets = new List<int> { 5, 25, 100 }, Notes = new Dictionary<string, object> { { "table", "7" } } };
 	}
 
 	static List<Hand> Query(TaltatroQuery.Builder builder)
@@ -35,8 +35,9 @@ public class CloudTests
 
 		Hand back = Query(TaltatroQuery.Builder.createBuilder().query<Hand>().where(TaltatroCondition.eq("_Id", hand.ObjectId))).Single();
 		Assert.Equal(("alice", 21, 0.5, true), (back.Player, back.Points, back.Ratio, back.Won));
-		Assert.Equal(hand.PlayedAt, back.PlayedAt);
+		Assert.Equal(hand.PlayedAt, back.PlayedAt.ToUniversalTime());
 		Assert.Equal(new[] { "ace", "king" }, back.Cards);
+		Assert.Equal(new[] { 5, 25, 100 }, back.Bets);
 		Assert.Equal("7", back.Notes["table"]);
 		Assert.Equal(10, back.Split.Points);
 		Assert.Equal("high stakes", back.Table.taltatroObject.get("Name"));
@@ -115,6 +116,9 @@ public class CloudTests
 			Assert.True(UnityMain.Sync(() => open.save()).isOk());
 			where = "?where=" + Uri.EscapeDataString("{\"_Id\":{\"$eq\":\"" + open.ObjectId + "\"}}");
 			Assert.Single(Cloud.Call("GET", path + where, token: other)["Result"].AsArray());
+			open.Points = 3;
+			Assert.True(UnityMain.Sync(() => open.save()).isOk());
+			Assert.Equal(3, Query(TaltatroQuery.Builder.createBuilder().query<Hand>().where(TaltatroCondition.eq("_Id", open.ObjectId))).Single().Points);
 			Assert.Equal(TaltatroError.USER_NOT_AUTHORIZED, Cloud.Call("DELETE", path + "/" + open.ObjectId, token: other)["Code"].GetValue<int>());
 			Assert.Equal(1040006, Cloud.Call("DELETE", path + "/" + open.ObjectId)["Code"].GetValue<int>());
 		} finally {

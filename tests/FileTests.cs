@@ -36,6 +36,7 @@ public class FileTests
 	public void AFileIsUploadedLinkedDownloadedAgainUpdatedAndDeleted()
 	{
 		byte[] data = Bytes(5000, 1);
+		data[4999] = 0x0D;
 		TaltatroFile file = new TaltatroFile("chips.bin", data);
 		List<int> progress = new List<int>();
 		bool saved = false;
@@ -82,6 +83,13 @@ public class FileTests
 		TaltatroError error = new TaltatroError();
 		Assert.Equal("52 cards", Encoding.UTF8.GetString(UnityMain.Sync(() => file.get(error))));
 		Assert.True(error.isOk());
+
+		File.WriteAllText(path, "53 cards");
+		bool updated = false;
+		using (FileStream stream = File.OpenRead(path))
+			UnityMain.RunCoroutine(file.updateCoroutine(stream, (ok, e) => updated = ok));
+		Assert.True(updated);
+		Assert.Equal("deck.txt", file.Name);
 	}
 
 	[Fact]

@@ -60,7 +60,7 @@ public class LocalTests
 
 		Chip back = Run(Chips(color)).Single();
 		Assert.Equal((500, 5000000000L, 8.5, true), (back.Value, back.Serial, back.Weight, back.Rare));
-		Assert.Equal(chip.Minted, back.Minted);
+		Assert.Equal(chip.Minted, back.Minted.ToUniversalTime());
 		Assert.Equal(new[] { "edge", "o'clock" }, back.Marks);
 		Assert.Equal("Lucky", back.Extra["casino"]);
 		Assert.Equal(5, back.Pair.Value);
@@ -86,6 +86,27 @@ public class LocalTests
 			.where(TaltatroCondition.eq("Player", player)).build().runQuery(error));
 		Assert.True(error.isOk(), error.ToString());
 		Assert.Equal(10L, Convert.ToInt64(((TaltatroObject)all.Cast<object>().Single()).get("Points")));
+	}
+
+	[Fact]
+	public void ADateKeepsItsInstantWhenReadBackAndSavedAgainAwayFromUtc()
+	{
+		string zone = Environment.GetEnvironmentVariable("TZ");
+		Environment.SetEnvironmentVariable("TZ", "Asia/Tokyo");
+		TimeZoneInfo.ClearCachedData();
+		try {
+			string color = "t" + Guid.NewGuid().ToString("N");
+			Chip chip = NewChip(color, 1);
+			chip.Pair = NewChip(color + "pair", 2);
+			Assert.True(UnityMain.Sync(() => chip.save()).isOk());
+			Chip back = Run(Chips(color)).Single();
+			back.Value = 2;
+			Assert.True(UnityMain.Sync(() => back.save()).isOk());
+			Assert.Equal(chip.Minted, Run(TaltatroQuery.Builder.createBuilder().query<Chip>().localStorage().where(TaltatroCondition.eq("Color", color).and(TaltatroCondition.eq("Minted", chip.Minted)))).Single().Minted.ToUniversalTime());
+		} finally {
+			Environment.SetEnvironmentVariable("TZ", zone);
+			TimeZoneInfo.ClearCachedData();
+		}
 	}
 
 	[Fact]

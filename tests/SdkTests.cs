@@ -74,13 +74,13 @@ public class SdkTests
 		UnityMain.OnMain(() => {
 			task = TaltatroTask.create(() => { steps.Add("one"); first = DateTime.UtcNow; })
 				.then(() => steps.Add("two"))
-				.delay(150)
+				.delay(250)
 				.then(() => { steps.Add("three"); last = DateTime.UtcNow; })
 				.callback(() => { steps.Add(TaltatroCore.isInMainThread() ? "callback on main" : "callback elsewhere"); done = true; });
 			Assert.True(task.runInBackground(TaltatroTaskDispatcher.BackgroundThreadName));
 		}, () => done);
 		Assert.Equal(new[] { "one", "two", "three", "callback on main" }, steps);
-		Assert.True((last - first).TotalMilliseconds >= 150);
+		Assert.InRange((last - first).TotalMilliseconds / 250, 1, 1.5);
 		Assert.True(task.isCompleted);
 	}
 

@@ -763,13 +763,13 @@ namespace FenriRix
 		public IEnumerator updateCoroutine(FileStream file, TaltatroObjectDelegate<bool> userCallback)
 		{
 			byte[] data = readDataFromFile (file);
-			return updateCoroutine (null, data, null, userCallback);
+			return updateCoroutine (file.Name, data, null, userCallback);
 		}
 		
 		public IEnumerator updateCoroutine(FileStream file, string mimeType, TaltatroObjectDelegate<bool> userCallback)
 		{
 			byte[] data = readDataFromFile (file);
-			return updateCoroutine (null, data, mimeType, userCallback);
+			return updateCoroutine (file.Name, data, mimeType, userCallback);
 		}
 		
 		public IEnumerator updateCoroutine(string name, byte[] data, TaltatroObjectDelegate<bool> userCallback)

@@ -16,7 +16,7 @@ namespace FenriRix
 		/// <returns></returns>
 		public static string toIso8601(DateTime dto)
 		{
-			return dto.ToString("yyyy-MM-ddTHH:mm:ss.fffZ", CultureInfo.InvariantCulture);
+			return dto.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ss.fffZ", CultureInfo.InvariantCulture);
 		}
 
 		/// <summary>

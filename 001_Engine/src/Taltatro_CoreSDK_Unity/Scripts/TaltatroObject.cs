@@ -1533,6 +1533,8 @@ namespace FenriRix
 				                tmpItemRetObj = refObj;
 				            }
 				        }
+				        if (null != property && property.DataType.IsGenericType && tmpItemRetObj is IConvertible && !property.DataType.GetGenericArguments()[0].IsInstanceOfType(tmpItemRetObj))
+				            tmpItemRetObj = Convert.ChangeType(tmpItemRetObj, property.DataType.GetGenericArguments()[0]);
 				        retList.Add(tmpItemRetObj);
 				    }
                     retObj = retList;

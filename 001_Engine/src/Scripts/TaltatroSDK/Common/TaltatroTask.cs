@@ -233,7 +233,8 @@ namespace FenriRix
                     return;
                 }
 
-                if (mCurrentTask == null)
+                bool firstTask = mCurrentTask == null;
+                if (firstTask)
                 {
                     if (nextTaskObject() == null)
                     {
@@ -246,7 +247,9 @@ namespace FenriRix
                 int delayTime = 0;
                 if (ReflectiveFieldHelper.IsNumber(mCurrentTask))
                 {
-                    delayTime = (int)mCurrentTask;
+                    //a later delay was already counted when it was reached as the next task
+                    if (firstTask)
+                        delayTime = (int)mCurrentTask;
                 }
                 else
                 {
