@@ -53,6 +53,43 @@ public class GameTests
 	}
 
 	[Fact]
+	public void TwentyOneByHittingIsNoBlackjackAndPushesAgainstTheDealersTwentyOne()
+	{
+		Table table = Dealt(7);
+		Assert.True(table.Click("hit"));
+		Assert.Equal(21, table.deal.playersHand);
+		Assert.Empty(table.ActiveResults());
+		Assert.DoesNotContain("double", Host.ButtonsDrawn);
+		Assert.True(table.Click("stand"));
+		Assert.Equal(21, table.deal.dealersHand);
+		Assert.Equal(new[] { "PUSH" }, table.ActiveResults());
+		Assert.Equal(1000, table.deal.cash);
+	}
+
+	[Fact]
+	public void ADoubleDownToTwentyOneLetsTheDealerPlayAndAPushReturnsTheWholeStake()
+	{
+		Table table = Dealt(7);
+		Assert.True(table.Click("double"));
+		Assert.Equal(21, table.deal.dealersHand);
+		Assert.Equal(new[] { "PUSH" }, table.ActiveResults());
+		Assert.Equal(1000, table.deal.cash);
+	}
+
+	[Fact]
+	public void ARebetAfterStandingOffersNoHitUntilTheCardsAreDealt()
+	{
+		Table table = Dealt(10);
+		Assert.True(table.Click("stand"));
+		Host.Click("rebet");
+		Host.RunFrame(Table.FrameTime);
+		Assert.DoesNotContain("hit", Host.ButtonsDrawn);
+		Assert.DoesNotContain("stand", Host.ButtonsDrawn);
+		table.Settle();
+		Assert.Contains("hit", Host.ButtonsDrawn);
+	}
+
+	[Fact]
 	public void AWinPaysTwiceTheBet()
 	{
 		Table table = Dealt(8);

@@ -268,8 +268,8 @@ public class Deal : MonoBehaviour
 				
 				CheckSum();
 				
-				// the dealer plays only while the player is under 21
-				if(playersHand < 21) StartCoroutine(FinishDealersHand());
+				// the dealer plays unless the player busted
+				if(playersHand <= 21) StartCoroutine(FinishDealersHand());
 			}
 		}
 		
@@ -378,6 +378,7 @@ public class Deal : MonoBehaviour
 					}
 					CheckSum();
 					playerHit1 = false;
+					showDoubleDown = false;
 					playerHit2 = true;
 				}
 			}
@@ -759,7 +760,8 @@ public class Deal : MonoBehaviour
 		playerTextMesh.text = prefix + playersHand;
 	
 		if(playersHand > 21) Bust();
-		if(playersHand == 21) PlayerBlackJack();
+		// a blackjack is 21 on the first two cards, before any hit or double down
+		if(playersHand == 21 && !showStandButton && !hideHitButtons) PlayerBlackJack();
 	}
 	
 	//  Dealer sum error checking to allow the ace value to change from 11 to 1
@@ -779,7 +781,7 @@ public class Deal : MonoBehaviour
 		dealerTextMesh.text = dPrefix + dealersHand;
 		
 		if(dealersHand > 21) Win();
-		if(dealersHand == 21) DealerBlackJack();
+		if(dealersHand == 21 && playersHand != 21) DealerBlackJack();
 	}
 	
 	
@@ -838,8 +840,8 @@ public class Deal : MonoBehaviour
 		pushCube.active = true;
 		madeBet = false;
 		yourBet.gameObject.active = false;
+		cash = cash + placeBet;
 		placeBet = 0;
-		cash = cash + lastBet;
 		showRebetButton = true;
 	}
 	
@@ -942,6 +944,7 @@ public class Deal : MonoBehaviour
 		pBJText.active = false;
 		pBJCube.active = false;
 		
+		playerHit1 = false;
 		playerHit2 = false;
 		playerHit3 = false;
 		playerHit4 = false;
