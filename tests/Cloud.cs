@@ -70,4 +70,5 @@ public class Hand : TaltatroObject
 	[TaltatroExpose] public Dictionary<string, object> Notes;
 	[TaltatroExpose] public Hand Split;
 	[TaltatroExpose] public TaltatroReferenceObject Table;
+	public string Dealer { private get; set; }
 }

@@ -31,6 +31,8 @@ public class CloudTests
 		Hand hand = NewHand("alice", 21);
 		hand.Split = NewHand("alice", 10);
 		hand.Table = new TaltatroReferenceObject { taltatroObject = table };
+		hand.Notes["_DataType"] = "note";
+		hand.put("Tip", 5);
 		Assert.True(UnityMain.Sync(() => hand.save()).isOk());
 
 		Hand back = Query(TaltatroQuery.Builder.createBuilder().query<Hand>().where(TaltatroCondition.eq("_Id", hand.ObjectId))).Single();
@@ -39,8 +41,12 @@ public class CloudTests
 		Assert.Equal(new[] { "ace", "king" }, back.Cards);
 		Assert.Equal(new[] { 5, 25, 100 }, back.Bets);
 		Assert.Equal("7", back.Notes["table"]);
+		Assert.Equal("note", back.Notes["_DataType"]);
+		Assert.Equal(5, Convert.ToInt32(back.get("Tip")));
 		Assert.Equal(10, back.Split.Points);
 		Assert.Equal("high stakes", back.Table.taltatroObject.get("Name"));
+		back.Table.taltatroObject = null;
+		Assert.Null(back.Table.taltatroObject);
 
 		Assert.True(UnityMain.Sync(() => hand.atomicAdd("Points", 4)).isOk());
 		Assert.Equal(25, hand.Points);
@@ -89,6 +95,12 @@ public class CloudTests
 
 		Assert.True(UnityMain.Sync(() => TaltatroQuery.Builder.createBuilder().delete<Hand>().where(TaltatroCondition.eq("Player", player).and(TaltatroCondition.lt("Points", 30))).build().run()).isOk());
 		Assert.Equal(new[] { 31, 41, 51 }, Query(TaltatroQuery.Builder.createBuilder().query<Hand>().where(TaltatroCondition.eq("Player", player)).orderBy("Points", true)).Select(h => h.Points));
+
+		TaltatroError broken = new TaltatroError();
+		UnityMain.Sync(() => TaltatroQuery.Builder.createBuilder().query<Hand>().where(TaltatroCondition.eq("Player", "nobody").or(TaltatroCondition.eq(null, 1))).build().runQuery(broken));
+		Assert.Equal(TaltatroError.ERROR, broken.Code);
+		Assert.False(UnityMain.Sync(() => TaltatroQuery.Builder.createBuilder().delete<Hand>().where(TaltatroCondition.eq(null, 1)).build().run()).isOk());
+		Assert.Equal(3, Query(TaltatroQuery.Builder.createBuilder().query<Hand>().where(TaltatroCondition.eq("Player", player))).Count);
 	}
 
 	[Fact]
@@ -107,6 +119,10 @@ public class CloudTests
 		string where = "?where=" + Uri.EscapeDataString("{\"_Id\":{\"$eq\":\"" + secret.ObjectId + "\"}}");
 		Assert.Empty(Cloud.Call("GET", path + where, token: other)["Result"].AsArray());
 		Assert.Equal(0, Cloud.Call("PATCH", path + "/" + secret.ObjectId, "{\"$inc\":{\"Points\":1}}", other)["Code"].GetValue<int>());
+		string foreign = Guid.NewGuid().ToString("N");
+		Assert.Equal(0, Cloud.Call("PUT", path + "/" + foreign, "{\"_Id\":\"" + foreign + "\",\"_ClassName\":\"Hand\",\"Points\":1,\"_ACL\":{\"pr\":true}}", other)["Code"].GetValue<int>());
+		Assert.Equal(TaltatroError.USER_NOT_AUTHORIZED, UnityMain.Sync(() => TaltatroQuery.Builder.createBuilder().update<Hand>()
+			.where(TaltatroCondition.eq("_Id", foreign)).set("Points", 9).build().run()).Code);
 
 		TaltatroPermission readOnly = new TaltatroPermission();
 		readOnly.setPublicReadPermission(true);

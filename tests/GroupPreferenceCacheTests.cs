@@ -110,6 +110,11 @@ public class GroupPreferenceCacheTests
 			Assert.Equal(TaltatroError.INVALID_PARAMETER, TaltatroCloudCache.set(new string('k', 33), "v").Code);
 			Assert.Equal(TaltatroError.INVALID_PARAMETER, TaltatroCloudCache.set("key", new string('v', 1025)).Code);
 			Assert.Equal(TaltatroError.SERVER_NOT_REACHABLE, UnityMain.Sync(() => TaltatroCloudCache.set(new string('k', 32), new string('v', 1024))).Code);
+			List<int> codes = new List<int>();
+			UnityMain.RunCoroutine(TaltatroCloudCache.getCoroutine("", (v, error) => codes.Add(error.Code)));
+			UnityMain.RunCoroutine(TaltatroCloudCache.setCoroutine(new string('k', 33), "v", (ok, error) => codes.Add(error.Code)));
+			UnityMain.RunCoroutine(TaltatroCloudCache.removeCoroutine("", (ok, error) => codes.Add(error.Code)));
+			Assert.Equal(new[] { TaltatroError.INVALID_PARAMETER, TaltatroError.INVALID_PARAMETER, TaltatroError.INVALID_PARAMETER }, codes);
 		} finally {
 			Cloud.PointAt(Cloud.Url);
 		}

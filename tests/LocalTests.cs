@@ -86,6 +86,11 @@ public class LocalTests
 			.where(TaltatroCondition.eq("Player", player)).build().runQuery(error));
 		Assert.True(error.isOk(), error.ToString());
 		Assert.Equal(10L, Convert.ToInt64(((TaltatroObject)all.Cast<object>().Single()).get("Points")));
+
+		TaltatroObject twin = TaltatroObject.create("LocalTwin");
+		twin.LocalStorage = true;
+		twin.put("Twin", NewChip(player, 7));
+		Assert.True(UnityMain.Sync(() => twin.save()).isOk());
 	}
 
 	[Fact]
@@ -147,6 +152,7 @@ public class LocalTests
 		Func<TaltatroCondition, int[]> values = c => Run(TaltatroQuery.Builder.createBuilder().query<Chip>().localStorage()
 			.where(TaltatroCondition.eq("Color", color).and(c)).orderBy("Value", true)).Select(chip => chip.Value).ToArray();
 		Assert.Equal(new[] { 1, 3 }, values(TaltatroCondition.contains("Marks", "'s")));
+		Assert.Equal(new[] { 2 }, values(TaltatroCondition.contains("Value", 2)));
 		Assert.Equal(new[] { 2 }, values(TaltatroCondition.notContains("Marks", "'s")));
 		Assert.Equal(new[] { 1, 2 }, values(TaltatroCondition.endsWith("Marks", "chip\"]")));
 		Assert.Equal(new[] { 1, 3 }, values(TaltatroCondition.selectIn("Value", new ArrayList { 1, 3 })));

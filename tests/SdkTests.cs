@@ -85,6 +85,42 @@ public class SdkTests
 	}
 
 	[Fact]
+	public void ManyTasksEnqueuedAtOnceAllRun()
+	{
+		int ran = 0, taken = 0;
+		TaltatroTaskDispatcher background = TaltatroTaskDispatcher.GetTaskDispatcher(TaltatroTaskDispatcher.BackgroundThreadName);
+		System.Threading.Tasks.Parallel.For(0, 4, t => {
+			for (int i = 0; i < 5000; i++)
+				if (background.enqueueTask(() => Interlocked.Increment(ref ran)))
+					Interlocked.Increment(ref taken);
+		});
+		Assert.True(SpinWait.SpinUntil(() => Volatile.Read(ref ran) == taken, 10000));
+		Assert.InRange(taken, 19990, 20000);
+	}
+
+	[Fact]
+	public void ATaskChainMayRepeatAStepAndAStepThatThrowsEndsIt()
+	{
+		List<string> steps = new List<string>();
+		TaltatroTaskDispatcher.TaltatroTaskDelegate step = () => steps.Add("step");
+		TaltatroTask task = TaltatroTask.create(step).then(step).then(() => { throw new InvalidOperationException("fault"); }).then(() => steps.Add("after"));
+		Assert.True(task.runInBackground(TaltatroTaskDispatcher.BackgroundThreadName));
+		Assert.True(SpinWait.SpinUntil(() => task.isCompleted, 5000));
+		Assert.Equal(new[] { "step", "step" }, steps);
+	}
+
+	[Fact]
+	public void AnInvalidQueryIsRefusedWhenBuiltAndACloneOfItsCommandsStandsAlone()
+	{
+		Assert.Throws<InvalidOperationException>(() => TaltatroQuery.Builder.createBuilder().query("Hand").localStorage().cloudStorage().build());
+		Assert.Throws<InvalidOperationException>(() => TaltatroQuery.Builder.createBuilder().update<Hand>().build());
+		LinkedListMultimap<string, object> commands = LinkedListMultimap<string, object>.create();
+		commands.put("where", 1);
+		LinkedListMultimap<string, object>.clone(commands).put("where", 2);
+		Assert.Single(commands.get("where"));
+	}
+
+	[Fact]
 	public void ACancelledTaskChainStopsBeforeItsNextStep()
 	{
 		List<string> steps = new List<string>();

@@ -13,7 +13,7 @@ namespace FenriRix
 		public TaltatroObject taltatroObject {
 			get{ return mTaltatroObject;}
 			set {
-				if (value.GetType () != typeof(TaltatroObject) 
+				if (value != null && value.GetType () != typeof(TaltatroObject) 
 					&& !typeof(TaltatroObject).IsAssignableFrom (value.GetType()))
 					return;
 				mTaltatroObject = value;

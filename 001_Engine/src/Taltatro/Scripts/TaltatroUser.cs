@@ -59,7 +59,7 @@ namespace FenriRix {
 				TaltatroLog.log(e.ToString());
 			} finally {
 			}
-			return (T)mCurrentUser;
+			return mCurrentUser as T;
 		}
 
 		/// <summary>
@@ -135,7 +135,8 @@ namespace FenriRix {
 			} catch (Exception e) {
 				TaltatroLog.log (e.ToString ());
 			} finally {
-				sr.Close ();
+				if (sr != null)
+					sr.Close ();
 			}
 			return null;
 		}
@@ -1260,12 +1261,12 @@ namespace FenriRix {
 
 		public static T loginOTP<T>(string userId, string contact, TaltatroUser.OtpType type, string code, TaltatroError error) where T: TaltatroUser {
 			Type stype = typeof(T);
+			if(error == null) error = new TaltatroError();
 			if (!TaltatroObject.isExtendedClass (stype)) {
 				error.Code = TaltatroError.ERROR;
 				error.AppendedMessage = stype.Name + " is not registered TaltatroObject extension. ";
 				return default (T);
 			}
-			if(error == null) error = new TaltatroError();
 			if(TaltatroCore.isInMainThread()){
 				error.Code = TaltatroError.OPERATION_NOT_ALLOWED_IN_MAINTHREAD;
 				return default (T);

@@ -95,15 +95,16 @@ namespace FenriRix
 			}
 			mMimeType = mimeType == null ? "application/octet-stream" : mimeType;
 
+			string oldName = Name;
 			Name = name == null ? "TaltatroFile-" + Guid.NewGuid ().ToString () : Path.GetFileName (name);
 			Size = data.Length;
 			string newMD5 = computeMD5 (data);
 			if (string.IsNullOrEmpty (this.MD5) || newMD5 != this.MD5) {
 				if (!string.IsNullOrEmpty (this.MD5)) {
-					string oldPath = generateCachedFileName (Name, MD5, ObjectId, LocalStorage);
+					string oldPath = generateCachedFileName (oldName, MD5, ObjectId, LocalStorage);
 					File.Delete (oldPath);
 					if (!LocalStorage)
-						TaltatroFileCacheManager.sharedInstance ().remove (MD5, ObjectId, Name);
+						TaltatroFileCacheManager.sharedInstance ().remove (MD5, ObjectId, oldName);
 				}
 				mIsContentDirty = true;
 			}
@@ -202,6 +203,7 @@ namespace FenriRix
 			error.AppendedMessage = "";
 			if (TaltatroCore.isInMainThread ()) {
 				TaltatroLog.e("Current is in main thread");
+				error.Code = TaltatroError.OPERATION_NOT_ALLOWED_IN_MAINTHREAD;
 				return null;
 			}
 
@@ -628,8 +630,12 @@ namespace FenriRix
 				{
 					string result = System.Text.Encoding.UTF8.GetString(www.downloadHandler.data);
 					TaltatroLog.d("The result is " + result);
-					JsonObject json = (JsonObject)SimpleJson.SimpleJson.DeserializeObject(result);
-					if (json.ContainsKey("error")) {
+					object parsed;
+					JsonObject json = SimpleJson.SimpleJson.TryDeserializeObject(result, out parsed) ? parsed as JsonObject : null;
+					if (json == null) {
+						error.Code = TaltatroError.UPLOAD_FILE_FAILED;
+						error.AppendedMessage = "The result from server is not a JSON object";
+					} else if (json.ContainsKey("error")) {
 						error.Code = TaltatroError.UPLOAD_FILE_FAILED;
 						error.AppendedMessage = json.getString("error");
 					} else if (json.ContainsKey("Code")) {
@@ -644,6 +650,9 @@ namespace FenriRix
 							if (link != null)
 								cdnLink.Append(link);
 						}
+					} else {
+						error.Code = TaltatroError.UPLOAD_FILE_FAILED;
+						error.AppendedMessage = "There is no code in the result from server";
 					}
 				}
 				else

@@ -199,7 +199,7 @@ namespace FenriRix
 			}
 			else { error.Code = TaltatroError.INVALID_PARAMETER; return null; }
 
-			bool hasCount = commands.containsKey("count");
+			bool hasCount = commands.containsKey("count") && Convert.ToInt32(getFirstElement(commands, "count")) == 1;
 			Type realType = TaltatroObject.getCustomTypeWithTypeName(selectArrayEl0);
 
 			StringBuilder sb = new StringBuilder();
@@ -209,6 +209,7 @@ namespace FenriRix
 
 			if (realType != null) {
 				string tableName = ReflectiveFieldHelper.getTableName(realType);
+				if (tableName == null || tableName.Length == 0) tableName = realType.Name;
 				sb.Append(" FROM T")
 					.AppendFormat("{0:X08}{1:X08}", Utils.GetStableHashCode(tableName), ReflectiveFieldHelper.GetHashCodeByType(realType));
 			}
@@ -496,7 +497,7 @@ namespace FenriRix
 
 			commands.remove("updateData");
 			commands.put("select", tableName);
-			if (taltatroObject != null) commands.put("where", taltatroObject.ObjectId);
+			if (taltatroObject != null) commands.put("where", TaltatroCondition.eq(TaltatroDefinition.KEY_JSON_OBJECTID, taltatroObject.ObjectId));
 
 			var error = new TaltatroError(TaltatroError.OK);
 			IList query = this.query(commands, error);
@@ -511,6 +512,7 @@ namespace FenriRix
 					string name = (string)increment[0];
 					int num = (int)increment[1];
 
+					if (query.Count == 0) return new TaltatroError(TaltatroError.ERROR, "objectId not found.");
 					var result = (TaltatroObject)query[0];
 					var values = this.getValue(name, result);
 
@@ -813,9 +815,11 @@ namespace FenriRix
 					}
 					else if (ReflectiveFieldHelper.IsNumber(p))
 					{
+						if (fuzzyEnds || fuzzyStarts) sb.Append("'");
 						if (fuzzyEnds) sb.Append("%");
 						sb.Append(p.ToString());
 						if (fuzzyStarts) sb.Append("%");
+						if (fuzzyEnds || fuzzyStarts) sb.Append("'");
 					}
 					else if (p is DateTime)
 					{
@@ -1113,7 +1117,7 @@ namespace FenriRix
 				foreach (string key in keys)
 				{
 					object val = obj.get(key);
-					if (val.GetType() == typeof(TaltatroObject))
+					if (val is TaltatroObject && !(val is TaltatroFile))
 					{
 						TaltatroObject subObj = (TaltatroObject)val;
 						generateInsertContentValues(subObj, ref sb, ref subSB, "/" + key + "/");
@@ -1317,7 +1321,7 @@ namespace FenriRix
 						sb.AppendFormat(", {0}", quoteName(prefixName + key));
 						paramSB.AppendFormat(", '{0}'", escapeSql(SimpleJson.SimpleJson.SerializeObject(insertJson)));
 					}
-					else if (val.GetType() == typeof(TaltatroObject)) {
+					else if (val is TaltatroObject) {
 						TaltatroObject subObj = (TaltatroObject)val;
 						generateInsertContentValues(subObj, ref sb, ref paramSB, prefixName + key + "/");
 					}

@@ -103,7 +103,9 @@ namespace FenriRix
 				status.error = err;
 			};
 			
-			getInBackground (key, callback);
+			TaltatroError error = getInBackground (key, callback);
+			if (!error.isOk ())
+				callback ("", error);
 			
 			yield return new TaltatroCoroutine.WaitForEnd<string> (status);
 			
@@ -191,7 +193,9 @@ namespace FenriRix
 				status.error = err;
 			};
 
-			setInBackground(key, val, callback);
+			TaltatroError error = setInBackground(key, val, callback);
+			if (!error.isOk ())
+				callback (false, error);
 
 			yield return new TaltatroCoroutine.WaitForEnd<bool> (status);
 
@@ -277,7 +281,9 @@ namespace FenriRix
 				status.error = err;
 			};
 			
-			removeInBackground (key, callback);
+			TaltatroError error = removeInBackground (key, callback);
+			if (!error.isOk ())
+				callback (false, error);
 			
 			yield return new TaltatroCoroutine.WaitForEnd<bool> (status);
 			

@@ -1257,7 +1257,7 @@ namespace FenriRix
 				}
 				if (pair.Key == TaltatroDefinition.KEY_JSON_VALUE_SET)
 				{
-					foreach (var jsonPair in (JsonObject)retObjValue)
+					foreach (var jsonPair in (IDictionary<string, object>)retObjValue)
 					{
 						retObj.put(jsonPair.Key, jsonPair.Value);					
 					}
@@ -1417,7 +1417,8 @@ namespace FenriRix
 					        }
 					    } else
 						{
-					        retObj = fromJsonByClass(null, jsonObj, null);
+					        // any other data type is read below as a plain dictionary
+					        retObj = null;
 						}
 					}
 				}

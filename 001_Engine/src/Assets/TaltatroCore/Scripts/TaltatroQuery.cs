@@ -141,12 +141,12 @@ namespace FenriRix
 			public void throwIfTheCommandInvalid ()
 			{
 				if (queryCommand.containsKey (LOCALSTORAGE) && queryCommand.containsKey (CLOUDSTORAGE)) {
-					return;
+					throw new InvalidOperationException ("A query runs on local storage or on cloud storage, not both.");
 				}
 
 				int queryActionCount = (queryCommand.containsKey (SELECT) ? 1 : 0) + (queryCommand.containsKey (INSERT) ? 1 : 0) + (queryCommand.containsKey (DELETE) ? 1 : 0) + (queryCommand.containsKey (UPDATE) ? 1 : 0) +(queryCommand.containsKey (UPDATE_DATA) ? 1 : 0);
 				if (queryActionCount > 1) {
-					return;
+					throw new InvalidOperationException ("A query has one action.");
 				} else if (queryActionCount == 0) {
 					queryCommand.put (SELECT, "*");
 				}
@@ -159,14 +159,14 @@ namespace FenriRix
 				}
 
 				if (queryCommand.containsKey (INSERT) && (queryCommand.containsKey (OR) || queryCommand.containsKey (AND) || queryCommand.containsKey (WHERE) || queryCommand.containsKey (INC) || queryCommand.containsKey (DEC) || queryCommand.containsKey (SET))) {
-					return;
+					throw new InvalidOperationException ("An insert takes no condition or update command.");
 				} else if ((queryCommand.containsKey (OR) || queryCommand.containsKey (AND)) && !queryCommand.containsKey (WHERE)) {
-					return;
+					throw new InvalidOperationException ("And/or needs a where condition.");
 				}
 
-				int atomicCommands = (queryCommand.containsKey (INC) ? 1 : 0) + (queryCommand.containsKey (DEC) ? 1 : 0) + (queryCommand.containsKey (SET) ? 1 : 0);
+				int atomicCommands = (queryCommand.containsKey (INC) ? 1 : 0) + (queryCommand.containsKey (DEC) ? 1 : 0) + (queryCommand.containsKey (SET) ? 1 : 0) + (queryCommand.containsKey (ADD) ? 1 : 0);
 				if (queryCommand.containsKey (UPDATE_DATA) && atomicCommands != 1) {
-					return;
+					throw new InvalidOperationException ("An update by query takes one of inc, dec, add or set.");
 				}
 			}
 
@@ -343,7 +343,7 @@ namespace FenriRix
 
 			internal Builder sub (string key, int amount)
 			{
-				return add (key, amount);
+				return add (key, -amount);
 			}
 
 			internal Builder add (string key, int amount)

@@ -69,6 +69,14 @@ namespace FenriRix
 						}
 						lock (this)
 						{
+							// keep what refresh added while the file was read
+							foreach (FCMItemData item in mCacheData.cacheData) {
+								string key = string.Format("{0}-{1}", item.objId, item.md5);
+								if (!hashMap.ContainsKey(key)) {
+									hashMap.Add(key, item);
+									data.cacheData.Add(item);
+								}
+							}
 							mCacheData = data;
 							mHashMap = hashMap;
 						}
@@ -80,6 +88,7 @@ namespace FenriRix
 			});
 		}
 
+		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
 		public static TaltatroFileCacheManager sharedInstance()
 		{
 			if (_sharedInstance == null)
@@ -87,6 +96,7 @@ namespace FenriRix
 			return _sharedInstance;
 		}
 
+		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
 		public void refresh(string md5, string objectId, string name, int size)
 		{
 			string key = string.Format ("{0}-{1}", objectId, md5);
@@ -166,6 +176,7 @@ namespace FenriRix
 			}, 60000, "checkCacheData");
 		}
 
+		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
 		private void checkCacheData()
 		{
 
@@ -231,6 +242,7 @@ namespace FenriRix
 				string path = TaltatroFile.generateCachedFileName (item.name, item.md5, item.objId, false);
 				File.Delete (path);
 			}
+			saveCacheData ();
 		}
 
 		public class DateTimeComparer : IComparer

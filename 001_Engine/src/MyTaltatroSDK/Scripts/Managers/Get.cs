@@ -404,7 +404,7 @@ namespace FenriRix
                     continue;
                 }
                 System.Reflection.MethodInfo getter = t.GetGetMethod();
-                if (getter.IsStatic)
+                if (getter == null || getter.IsStatic)
                 {
                     continue;
                 }
@@ -423,7 +423,7 @@ namespace FenriRix
                         continue;
                     }
                     System.Reflection.MethodInfo getter = fieldInfos[j].GetGetMethod();
-                    if (getter.IsStatic)
+                    if (getter == null || getter.IsStatic)
                     {
                         continue;
                     }

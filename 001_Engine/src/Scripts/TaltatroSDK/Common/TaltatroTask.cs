@@ -22,6 +22,7 @@ namespace FenriRix
             private bool mIsCompleted = false;
             private bool mIsRunning = false;
             private bool mIsCancelled = false;
+            private int mCurrentIndex = 0;
 
             private TaltatroTask(TaltatroTaskDispatcher.TaltatroTaskDelegate func)
             {
@@ -254,7 +255,17 @@ namespace FenriRix
                 else
                 {
                     TaltatroTaskDispatcher.TaltatroTaskDelegate func = (TaltatroTaskDispatcher.TaltatroTaskDelegate)mCurrentTask;
-                    func();
+                    try
+                    {
+                        func();
+                    }
+                    catch (Exception e)
+                    {
+                        //a faulted step ends the chain: the task completes and the callback runs
+                        TaltatroLog.log(e.ToString());
+                        finishTask();
+                        return;
+                    }
                 }
 
                 if (nextTaskObject() == null)
@@ -320,16 +331,19 @@ namespace FenriRix
             {
                 if (mCurrentTask == null)
                 {
+                    mCurrentIndex = 0;
                     mCurrentTask = mTasks.First.Value;
                 }
                 else
                 {
-                    int index = IndexOf(mCurrentTask) + 1;
+                    //count positions: the same delegate may stand in the chain more than once
+                    int index = mCurrentIndex + 1;
                     if (index <= 0 || index >= mTasks.Count)
                     {
                         return null;
                     }
 
+                    mCurrentIndex = index;
                     mCurrentTask = At(index);
                 }
                 return mCurrentTask;

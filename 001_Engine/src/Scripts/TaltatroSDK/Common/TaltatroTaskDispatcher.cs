@@ -57,7 +57,7 @@ public class TaltatroTaskDispatcher //thread controller and task center
 
 	private class TaskQueue//a queue to store the task data
 	{
-		private SortedList<DateTime, TaltatroTaskData> mmTaskQueue = new SortedList<DateTime, TaltatroTaskData>();//mmTask used for calling
+		private SortedList<DateTime, TaltatroTaskData> mmTaskQueue = new SortedList<DateTime, TaltatroTaskData>(Comparer<DateTime>.Create((a, b) => a <= b ? -1 : 1));//mmTask used for calling; equal trigger times keep their order
 		private Dictionary<int, TaltatroTaskData> mmIdTaskmappingTable = new Dictionary<int, TaltatroTaskData>();//Because sort list is sorted by key(trigger time), mmTaskid(each task) used for search
 
 		public bool isEmpty(){return mmTaskQueue.Count == 0 ? true : false;}
@@ -257,14 +257,16 @@ public class TaltatroTaskDispatcher //thread controller and task center
 	/// <param name="taskName">The name of the task</param>
 	/// <returns></returns>
 	public bool hasTask(string taskName){
-		return mQueue.hasTask(taskName);
+		lock(mQueue){
+			return mQueue.hasTask(taskName);
+		}
 	}
 
 
 
 	private bool enqueueTask(string taskName, TaltatroTaskData task)
 	{
-		if (mQueue.hasTask(taskName)) 
+		if (hasTask(taskName)) 
 		{
 			return false;
 		}
@@ -446,6 +448,7 @@ public class TaltatroTaskDispatcher //thread controller and task center
 		}
 		if(mMainThreadPumper!=null){
 			mMainThreadPumper.mTaskDispatcher = null;
+			GameObject.Destroy(mMainThreadPumper.gameObject);
 			mMainThreadPumper = null;
 		}
 	}

@@ -75,7 +75,9 @@ namespace FenriRix
         {
             LinkedListMultimap<K, V> newMap = LinkedListMultimap<K, V>.create();
             newMap.mSequenceList = new LinkedList<KeyValuePair<K, V>>(old.mSequenceList);
-            newMap.mHashMap = new Dictionary<K, LinkedList<V>>(old.mHashMap);
+            newMap.mHashMap = new Dictionary<K, LinkedList<V>>();
+            foreach (KeyValuePair<K, LinkedList<V>> pair in old.mHashMap)
+                newMap.mHashMap.Add(pair.Key, new LinkedList<V>(pair.Value));
             return newMap;
         }
     }

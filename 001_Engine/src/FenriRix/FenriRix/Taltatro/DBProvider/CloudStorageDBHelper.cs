@@ -125,7 +125,7 @@ namespace FenriRix
                 {
                     int resultSize = 0;
 
-                    if (commands.containsKey("count"))
+                    if (isCount)
                     {
                         resultSize = queryResultObj.getInt("Count");
                         result.Add(resultSize);
@@ -360,7 +360,11 @@ namespace FenriRix
                     foreach (Object precord in records)
                     {
                         if (setValue(key, precord, value))
-                            ((TaltatroObject)precord).save();
+                        {
+                            error = ((TaltatroObject)precord).save();
+                            if (!error.isOk())
+                                return error;
+                        }
                     }
                 }
             }
@@ -500,6 +504,7 @@ namespace FenriRix
             catch (Exception e)
             {
                 TaltatroLog.log(e.ToString());
+                throw;
             }
 
             return null;
@@ -611,6 +616,7 @@ namespace FenriRix
             catch (Exception e)
             {
                 TaltatroLog.log(e.ToString());
+                throw;
             }
 
             return jsonSelect;

@@ -103,7 +103,7 @@ namespace FenriRix
 				if (code == 0) {
 					int resultSize = 0;
 
-					if (commands.containsKey ("count")) {
+					if (isCount) {
 						resultSize = queryResultObj.getInt ("Count");
 						result.Add (resultSize);
 						return result;

@@ -6,10 +6,10 @@ namespace FenriRix
 	{
 		public static object get(int index, LinkedList<object> lst){
 			LinkedListNode<object> current = lst.First;
-			for (int i = 0; i < index && i < lst.Count; i++) {
+			for (int i = 0; i < index && i < lst.Count - 1; i++) {
 				current = current.Next;
 			}
-			return current.Value;
+			return current == null ? null : current.Value;
 		}
 	}
 }

@@ -75,7 +75,7 @@ namespace FenriRix
 			body.Add("$inc", inc);
 			string resource = string.Format("{0}/{1}/{2}", TaltatroRESTfulAPIDefinition.CRUD, tableName, objectId);
 			JsonObject reply = callServerWithJsonBack(resource, TaltatroRESTfulAPIDefinition.PATCH, body.ToString(), error, 15000);
-			if (reply == null || !error.isOk())
+			if (reply == null || (error != null && !error.isOk()))
 				return null;
 			return reply.getJsonObject("Result");
 		}
