@@ -95,16 +95,15 @@ namespace FenriRix
 			}
 			mMimeType = mimeType == null ? "application/octet-stream" : mimeType;
 
-			string oldName = Name;
 			Name = name == null ? "TaltatroFile-" + Guid.NewGuid ().ToString () : Path.GetFileName (name);
 			Size = data.Length;
 			string newMD5 = computeMD5 (data);
 			if (string.IsNullOrEmpty (this.MD5) || newMD5 != this.MD5) {
 				if (!string.IsNullOrEmpty (this.MD5)) {
-					string oldPath = generateCachedFileName (oldName, MD5, ObjectId, LocalStorage);
+					string oldPath = generateCachedFileName (Name, MD5, ObjectId, LocalStorage);
 					File.Delete (oldPath);
 					if (!LocalStorage)
-						TaltatroFileCacheManager.sharedInstance ().remove (MD5, ObjectId, oldName);
+						TaltatroFileCacheManager.sharedInstance ().remove (MD5, ObjectId, Name);
 				}
 				mIsContentDirty = true;
 			}
