@@ -161,8 +161,6 @@ public class Deal : MonoBehaviour
 	//  MAIN GUI BUTTONS
 	public void OnGUI()
 	{
-		bool show = true;
-		
 		GUI.skin = pokerSkin;
 		GUI.Label(new Rect(190, 2, 40, 40), "", "blankchip");
 		
@@ -177,7 +175,7 @@ public class Deal : MonoBehaviour
 		GUI.Label(new Rect(260, 520, 55, 55), "", "doublelabel");
 		
 		// deal button conditions
-		if (placeBet > 0 && showDealButton == show)
+		if (placeBet > 0 && showDealButton)
 		{
 			dealRebetText.text = "Deal";
 			
@@ -199,7 +197,7 @@ public class Deal : MonoBehaviour
 		}
 		
 		// rebet button conditions
-		if (cash > 0 && cash >= lastBet && showRebetButton == show)
+		if (cash > 0 && cash >= lastBet && showRebetButton)
 		{
 			dealRebetText.text = "Rebet";
 			
@@ -227,7 +225,7 @@ public class Deal : MonoBehaviour
 		}
 		
 		// STAND BUTTON to end players turn
-		if(showStandButton == show)
+		if(showStandButton)
 		{
 			if(GUI.Button(new Rect(330, 520, 55, 55), "", "stand"))
 			{
@@ -239,7 +237,7 @@ public class Deal : MonoBehaviour
 		}
 		
 		// DOUBLE DOWN BUTTON
-		if(cash >= lastBet && showDoubleDown == show)
+		if(cash >= lastBet && showDoubleDown)
 		{
 			if(GUI.Button(new Rect(260, 520, 55, 55), "", "double"))
 			{	
@@ -568,13 +566,11 @@ public class Deal : MonoBehaviour
 	
 	public IEnumerator FinishDealersHand()
 	{
-		bool show = true;
-		
 		// destroys upside down dealer card
 		Destroy(blankCard);
 		
 		// first part of the draw - draws second card in dealers hand
-		if(dh2 == show && keepGoing == show)
+		if(dh2 && keepGoing)
 		{
 			GameObject dealer2 = DealCard();	
 			
@@ -599,7 +595,7 @@ public class Deal : MonoBehaviour
 		
 		
 		// second part of the draw - draws third card in dealers hand
-		if(dh3 == show && keepGoing == show)
+		if(dh3 && keepGoing)
 		{	
 			GameObject dealer3 = DealCard();	
 			
@@ -623,7 +619,7 @@ public class Deal : MonoBehaviour
 		}
 		
 		// third part of the draw - draws fourth card in dealers hand
-		if(dh4 == show && keepGoing == show)
+		if(dh4 && keepGoing)
 		{
 			GameObject dealer4 = DealCard();	
 			
@@ -647,7 +643,7 @@ public class Deal : MonoBehaviour
 		}
 		
 		// fourth part of the draw - draws fifth card in dealers hand
-		if(dh5 == show && keepGoing == show)
+		if(dh5 && keepGoing)
 		{
 			
 			GameObject dealer5 = DealCard();	
@@ -672,7 +668,7 @@ public class Deal : MonoBehaviour
 		}
 		
 		// fifth part of the draw - draws sixth card in dealers hand
-		if(dh6 == show && keepGoing == show)
+		if(dh6 && keepGoing)
 		{
 			
 			GameObject dealer6 = DealCard();	
@@ -697,7 +693,7 @@ public class Deal : MonoBehaviour
 		}
 		
 		// sixth part of the draw - draws seventh card in dealers hand
-		if(dh7 == show && keepGoing == show)
+		if(dh7 && keepGoing)
 		{
 			
 			GameObject dealer7 = DealCard();	
