@@ -315,9 +315,9 @@ namespace FenriRix
             {
                 if (addc != null)
                 {
-                    ArrayList thel = (ArrayList)addc.First.Value;
-                    String key = (String)thel[0];
-                    int value = (int)thel[1];
+                    ArrayList keyValue = (ArrayList)addc.First.Value;
+                    String key = (String)keyValue[0];
+                    int value = (int)keyValue[1];
 
                     SimpleJson.JsonObject resultobj = RemoteServiceHelper.callAtomicAPI(tableName, atomicTarget.ObjectId, key, value, error);
                     if (!error.isOk())
@@ -337,9 +337,9 @@ namespace FenriRix
 
                 if (addc != null)
                 {
-                    ArrayList thel = (ArrayList)addc.First.Value;
-                    String key = (String)thel[0];
-                    int value = (int)thel[1];
+                    ArrayList keyValue = (ArrayList)addc.First.Value;
+                    String key = (String)keyValue[0];
+                    int value = (int)keyValue[1];
 
                     foreach (Object precord in records)
                     {
@@ -353,9 +353,9 @@ namespace FenriRix
                 }
                 else if (setc != null)
                 {
-                    ArrayList thel = (ArrayList)setc.First.Value;
-                    String key = (String)thel[0];
-                    Object value = (Object)thel[1];
+                    ArrayList keyValue = (ArrayList)setc.First.Value;
+                    String key = (String)keyValue[0];
+                    Object value = (Object)keyValue[1];
 
                     foreach (Object precord in records)
                     {

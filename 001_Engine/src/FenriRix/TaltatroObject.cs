@@ -588,11 +588,11 @@ namespace FenriRix
 		{
 			TaltatroError err = new TaltatroError();
 			string tblname = getTableName(this.GetType());
-			TaltatroQuery dboq = TaltatroQuery.createBuilder()
+			TaltatroQuery query = TaltatroQuery.createBuilder()
 				.query(tblname)
 					.where(TaltatroDefinition.KEY_JSON_OBJECTID, "$eq", this.ObjectId)
 					.build();
-			IList list = dboq.runQuery(err);
+			IList list = query.runQuery(err);
 			if (!err.isOk())
 				return err;
 			if (list.Count < 1)
@@ -616,11 +616,11 @@ namespace FenriRix
 					}
 				}
 			}
-			TaltatroObject tmpAAA = instanceB as TaltatroObject;
-			mCreationTime = tmpAAA.mCreationTime;
-			mModifiedTime = tmpAAA.mModifiedTime;
-			mPermission = tmpAAA.mPermission;
-			mTaltatroObjectValueSet = tmpAAA.mTaltatroObjectValueSet;
+			TaltatroObject fetched = instanceB as TaltatroObject;
+			mCreationTime = fetched.mCreationTime;
+			mModifiedTime = fetched.mModifiedTime;
+			mPermission = fetched.mPermission;
+			mTaltatroObjectValueSet = fetched.mTaltatroObjectValueSet;
 			if (this == TaltatroUser.getCurrentUser())
 			{
 				err = TaltatroUser.storeUser((TaltatroUser)this);
@@ -680,8 +680,8 @@ namespace FenriRix
 		private TaltatroError operateAtomically(string field, int amount)
 		{
 		    var builder =  TaltatroQuery.Builder.createBuilder().add(field, amount).atomic(this).update(getTableName(GetType()));
-		    var dob = mLocalStorage ? builder.localStorage().where(TaltatroDefinition.KEY_JSON_OBJECTID, "$eq", this.ObjectId).build() : builder.cloudStorage().build();
-			return dob.run();
+		    var query = mLocalStorage ? builder.localStorage().where(TaltatroDefinition.KEY_JSON_OBJECTID, "$eq", this.ObjectId).build() : builder.cloudStorage().build();
+			return query.run();
 		}
 		
 		protected JsonObject toJson(bool isSerialize, TaltatroError error)
@@ -933,8 +933,8 @@ namespace FenriRix
 		        string tmpTableName = this.getTableName(this.GetType());
 
 		        var builder = TaltatroQuery.createBuilder().update(this, tmpTableName);
-		        var dboq = mLocalStorage ? builder.localStorage().build() : builder.cloudStorage().build();
-		        err = dboq.run();
+		        var query = mLocalStorage ? builder.localStorage().build() : builder.cloudStorage().build();
+		        err = query.run();
 		        if (err.isOk ())
 		            resetDirtyFlags();
 		    }
@@ -952,15 +952,15 @@ namespace FenriRix
 			string tmpTableName = this.getTableName(this.GetType());
 
 			var builder = TaltatroQuery.createBuilder().delete(this, tmpTableName);
-			var dboq = mLocalStorage ? builder.localStorage().build() : builder.cloudStorage().build();
-            return dboq.run();
+			var query = mLocalStorage ? builder.localStorage().build() : builder.cloudStorage().build();
+            return query.run();
 		}
 		
 		private void toJson(string propertyName, object itemValue, ref JsonObject objectJSON, 
 		                    Type itemType, bool referenced, bool isSerialize, ref StringBuilder hashCode, TaltatroError error)
 		{
-		    object jsobValue = toJson(itemValue, itemType, error, false, isSerialize, referenced);
-		    if (null == jsobValue)
+		    object jsonValue = toJson(itemValue, itemType, error, false, isSerialize, referenced);
+		    if (null == jsonValue)
 		        return;
 		    if ((!isSerialize) &&
                 ((referenced && (itemValue is TaltatroObject)) || (itemType == typeof (TaltatroReferenceObject)) || (itemType == typeof (TaltatroFile))))
@@ -975,7 +975,7 @@ namespace FenriRix
 		        var val = new JsonObject();
 		        val.Add(TaltatroDefinition.KEY_JSON_DATA_TYPE, TaltatroDefinition.KEY_JSON_REFERENCE_TYPE);
 		        if (this.mLocalStorage)
-		            val.Add(TaltatroDefinition.KEY_JSON_REFERENCE_VALUE, jsobValue);
+		            val.Add(TaltatroDefinition.KEY_JSON_REFERENCE_VALUE, jsonValue);
 		        val.Add(TaltatroDefinition.KEY_JSON_TABLE_NAME, refobj.TableName);
 		        val.Add(TaltatroDefinition.KEY_JSON_OBJECTID, refobj.ObjectId);
 		        refobj.checkDirtyFlag();
@@ -992,8 +992,8 @@ namespace FenriRix
 		    {
 		        if (objectJSON.ContainsKey(propertyName))
 		            TaltatroLog.d("It's here " + propertyName);
-		        objectJSON.Add(propertyName, jsobValue);
-                hashCode.Append(jsobValue);
+		        objectJSON.Add(propertyName, jsonValue);
+                hashCode.Append(jsonValue);
 		    }
 		}
 		
@@ -1090,8 +1090,8 @@ namespace FenriRix
 		                            foreach (string key in dict.Keys)
 		                            {
 		                                object it = dict[key];
-		                                object juststation = toJson(it, it.GetType(), error, true, isSerialize, isReferencedType);
-		                                jsonItem.Add(key, juststation);
+		                                object itemJson = toJson(it, it.GetType(), error, true, isSerialize, isReferencedType);
+		                                jsonItem.Add(key, itemJson);
 		                            }
 		                            result = jsonItem;
 		                        }

@@ -369,7 +369,7 @@ namespace FenriRix
 		public int runInBackground (TaltatroQueryDelegate<bool> callback)
 		{
 			string id = Guid.NewGuid ().ToString ();
-			int moniter = id.GetHashCode ();
+			int taskHandle = id.GetHashCode ();
 			TaltatroTaskDispatcher currentDispatcher = TaltatroTaskDispatcher.currentTaskDispatcher ();
 			TaltatroTaskDispatcher backgroundDispatcher = TaltatroTaskDispatcher.GetTaskDispatcher (BackgroundQueueThread);
 			backgroundDispatcher.enqueueTask (() => {
@@ -385,7 +385,7 @@ namespace FenriRix
 				}
 			}, 0, id);
 
-			return moniter;
+			return taskHandle;
 		}
 
 		public IList runQuery (TaltatroError error)
@@ -431,7 +431,7 @@ namespace FenriRix
 		public int countInBackground (TaltatroQueryDelegate<int> callback)
 		{
 			string id = Guid.NewGuid ().ToString ();
-			int moniter = id.GetHashCode ();
+			int taskHandle = id.GetHashCode ();
 			TaltatroTaskDispatcher currentDispatcher = TaltatroTaskDispatcher.currentTaskDispatcher ();
 			TaltatroTaskDispatcher backgroundDispatcher = TaltatroTaskDispatcher.GetTaskDispatcher (BackgroundQueueThread);
 			backgroundDispatcher.enqueueTask (() => {
@@ -446,7 +446,7 @@ namespace FenriRix
 					});
 				}
 			});
-			return moniter;
+			return taskHandle;
 		}
 
 		public IEnumerator countCoroutine (TaltatroQueryDelegate<int> userCallback)
@@ -466,7 +466,7 @@ namespace FenriRix
 		public int runQueryInBackground (TaltatroQueryDelegate<IList> callback)
 		{
 			string id = Guid.NewGuid ().ToString ();
-			int moniter = id.GetHashCode ();
+			int taskHandle = id.GetHashCode ();
 			TaltatroTaskDispatcher currentDispatcher = TaltatroTaskDispatcher.currentTaskDispatcher ();
 			TaltatroTaskDispatcher backgroundDispatcher = TaltatroTaskDispatcher.GetTaskDispatcher (BackgroundQueueThread);
 			backgroundDispatcher.enqueueTask (() => {
@@ -486,7 +486,7 @@ namespace FenriRix
 				}
 
 			});
-			return moniter;
+			return taskHandle;
 		}
 
 		public IEnumerator runCoroutine (TaltatroQueryDelegate<bool> userCallback)

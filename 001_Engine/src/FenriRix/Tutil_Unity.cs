@@ -377,11 +377,11 @@ namespace FenriRix
 			}
 			else if	(Application.platform == RuntimePlatform.IPhonePlayer)
 			{
-				byte[] buower = System.BitConverter.GetBytes(id_u);
-				byte[] bubier = System.BitConverter.GetBytes(id_l);
+				byte[] upperIdBytes = System.BitConverter.GetBytes(id_u);
+				byte[] lowerIdBytes = System.BitConverter.GetBytes(id_l);
 
-				I_W_setFakeKlKeyUID_u_UID_l_32(buower,(uint)buower.Length,
-												bubier,(uint)bubier.Length);
+				I_W_setFakeKlKeyUID_u_UID_l_32(upperIdBytes,(uint)upperIdBytes.Length,
+												lowerIdBytes,(uint)lowerIdBytes.Length);
 			}
 			else
 			{
