@@ -328,7 +328,7 @@ namespace FenriRix
             }
             else
             {
-                ArrayList records = (ArrayList)(Object)query(commands, error);
+                ArrayList records = (ArrayList)query(commands, error);
 
                 if (!error.isOk())
                 {
@@ -355,7 +355,7 @@ namespace FenriRix
                 {
                     ArrayList keyValue = (ArrayList)setc.First.Value;
                     String key = (String)keyValue[0];
-                    Object value = (Object)keyValue[1];
+                    Object value = keyValue[1];
 
                     foreach (Object precord in records)
                     {
@@ -391,7 +391,7 @@ namespace FenriRix
 
                 if (taltatroValueType != null)
                 {
-                    value = (Object)taltatroValueType.GetValue(instance);
+                    value = taltatroValueType.GetValue(instance);
                 }
                 else
                 {
@@ -912,7 +912,7 @@ namespace FenriRix
 
             commands.put("select", tableName);
 
-            ArrayList records = (ArrayList)(Object)query(commands, error);
+            ArrayList records = (ArrayList)query(commands, error);
             if (!error.isOk())
             {
                 return error;

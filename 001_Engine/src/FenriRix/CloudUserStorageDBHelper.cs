@@ -296,7 +296,7 @@ namespace FenriRix
 
 			Boolean isUser = tableName.Equals ("_User");
 
-			ArrayList records = (ArrayList)(Object)query (commands, error);
+			ArrayList records = (ArrayList)query (commands, error);
 			if (!error.isOk ()) {
 				return error;				
 			}

@@ -581,7 +581,7 @@ namespace FenriRix
 				else
 					progress = www.downloadProgress;
 
-				int pos = (int)((float) this.Size * progress);
+				int pos = (int)(this.Size * progress);
 				if (position != pos)
 				{
 					position = pos;

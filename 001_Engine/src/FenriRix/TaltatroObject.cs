@@ -24,7 +24,7 @@ namespace FenriRix
 		public TaltatroObject(string tableName)
 		{
 			mTableName = tableName;
-			mCreationTime = DateTime.UtcNow.AddMilliseconds((double)TaltatroHttp.TIME_SHIFT);
+			mCreationTime = DateTime.UtcNow.AddMilliseconds(TaltatroHttp.TIME_SHIFT);
 			mModifiedTime = mCreationTime;
             mLocalStorage = false;
             mDirtyFlags = 0;
@@ -929,7 +929,7 @@ namespace FenriRix
             checkDirtyFlag();
 		    if (this.mDirtyFlags != 0)
 		    {
-		        mModifiedTime = DateTime.UtcNow.AddMilliseconds((double)TaltatroHttp.TIME_SHIFT);
+		        mModifiedTime = DateTime.UtcNow.AddMilliseconds(TaltatroHttp.TIME_SHIFT);
 		        string tmpTableName = this.getTableName(this.GetType());
 
 		        var builder = TaltatroQuery.createBuilder().update(this, tmpTableName);
@@ -948,7 +948,7 @@ namespace FenriRix
 			{
 				return new TaltatroError(TaltatroError.OBJECT_IS_NOT_REGISTERED, clazz.Name + " is not registered TaltatroObject extension.");
 			}
-			mModifiedTime = DateTime.UtcNow.AddMilliseconds((double)TaltatroHttp.TIME_SHIFT);
+			mModifiedTime = DateTime.UtcNow.AddMilliseconds(TaltatroHttp.TIME_SHIFT);
 			string tmpTableName = this.getTableName(this.GetType());
 
 			var builder = TaltatroQuery.createBuilder().delete(this, tmpTableName);
@@ -1562,7 +1562,7 @@ namespace FenriRix
 		/// </summary>
 		protected TaltatroObject()
 		{
-			mCreationTime = DateTime.UtcNow.AddMilliseconds((double)TaltatroHttp.TIME_SHIFT);
+			mCreationTime = DateTime.UtcNow.AddMilliseconds(TaltatroHttp.TIME_SHIFT);
 			mModifiedTime = mCreationTime;
 			mLocalStorage = false;
 			mDirtyFlags = 0;

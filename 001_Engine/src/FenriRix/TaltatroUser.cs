@@ -119,7 +119,7 @@ namespace FenriRix {
 					jsonCacheObj.Remove(KEY_SESSION);
 				}
 
-				mCurrentUser = (TaltatroUser)TaltatroObject.fromJson<T> (jsonCacheObj);
+				mCurrentUser = TaltatroObject.fromJson<T> (jsonCacheObj);
 				if (mCurrentUser == null) {
 					TaltatroLog.log ("Load cache user fail");
 					return null;
@@ -201,7 +201,7 @@ namespace FenriRix {
 				else error.Code = output.code;
 				return default (T);
 			}else{
-				currentUser = (TaltatroUser)TaltatroObject.fromJson<T>(output.data);
+				currentUser = TaltatroObject.fromJson<T>(output.data);
 				if(currentUser == null) {
 					error.Code = TaltatroError.ERROR;
 					error.AppendedMessage = "Form user object fail. class: " + stype.Name;

@@ -718,7 +718,7 @@ namespace FenriRix
 				{
 					using (var	jobj_Tutil = jcls_Tutil.CallStatic<AndroidJavaObject>("getInstance"))
 					{
-						r = jobj_Tutil.Call<byte[]>("AesEncrypt", (object)src, getKlKeyType());
+						r = jobj_Tutil.Call<byte[]>("AesEncrypt", src, getKlKeyType());
 					}
 				}
 				return r;
