@@ -111,7 +111,7 @@ namespace FenriRix
                 if (query.Length != 0)
                     uri = String.Format("{0}?{1}", uri, query);
 
-                String re = RemoteServiceHelper.callServer(uri, TaltatroRESTfulAPIDefinition.GET, null, error, 15000);
+                String re = RemoteServiceHelper.callServer(uri, TaltatroRESTfulAPIDefinition.GET, null, error, TaltatroDefinition.DEFAULT_TIMEOUT);
                 if (!error.isOk())
                 {
                     return result;
@@ -121,7 +121,7 @@ namespace FenriRix
 
                 int code = queryResultObj.getInt("Code");
 
-                if (code == 0)
+                if (code == TaltatroError.OK)
                 {
                     int resultSize = 0;
 
@@ -807,7 +807,7 @@ namespace FenriRix
 
                 String uri = String.Format("{0}/{1}/{2}", getRestURI(queryAction), tableName, obj.ObjectId);
 
-                String re = RemoteServiceHelper.callServer(uri, TaltatroRESTfulAPIDefinition.PUT, jObj.ToString(), error, 15000);
+                String re = RemoteServiceHelper.callServer(uri, TaltatroRESTfulAPIDefinition.PUT, jObj.ToString(), error, TaltatroDefinition.DEFAULT_TIMEOUT);
 
                 if (!error.isOk())
                 {
@@ -821,7 +821,7 @@ namespace FenriRix
 
                 error.Code = restObj.Code;
 
-                if (restObj.Code != 0)
+                if (restObj.Code != TaltatroError.OK)
                 {
                     if (restObj.Code == DROITOKENINVALID)
                     {
@@ -868,7 +868,7 @@ namespace FenriRix
             {
                 String uri = String.Format("{0}/{1}/{2}", getRestURI("delete"), tableName, id);
 
-                String re = RemoteServiceHelper.callServer(uri, TaltatroRESTfulAPIDefinition.DELETE, null, error, 15000);
+                String re = RemoteServiceHelper.callServer(uri, TaltatroRESTfulAPIDefinition.DELETE, null, error, TaltatroDefinition.DEFAULT_TIMEOUT);
                 if (!error.isOk())
                 {
                     // Something happened when net access.
@@ -881,7 +881,7 @@ namespace FenriRix
 
                 error.Code = restObj.Code;
 
-                if (restObj.Code != 0)
+                if (restObj.Code != TaltatroError.OK)
                 {
                     if (restObj.Code == DROITOKENINVALID)
                         TaltatroUser.cleanUp();

@@ -89,7 +89,7 @@ namespace FenriRix
 				if (query.Length != 0)
 					uri = String.Format ("{0}?{1}", uri, query);
 
-				String re = RemoteServiceHelper.callServer (uri, TaltatroRESTfulAPIDefinition.GET, null, error, 15000);
+				String re = RemoteServiceHelper.callServer (uri, TaltatroRESTfulAPIDefinition.GET, null, error, TaltatroDefinition.DEFAULT_TIMEOUT);
 
 				if (!error.isOk ()) {
 					// Something happened when net access.
@@ -100,7 +100,7 @@ namespace FenriRix
 
 				int code = queryResultObj.getInt ("Code");
 
-				if (code == 0) {
+				if (code == TaltatroError.OK) {
 					int resultSize = 0;
 
 					if (isCount) {
@@ -191,7 +191,7 @@ namespace FenriRix
                 if (!error.isOk())
                     return error;
 
-				String re = RemoteServiceHelper.callServer (uri, "PUT", jObj.ToString (), error, 15000);
+				String re = RemoteServiceHelper.callServer (uri, "PUT", jObj.ToString (), error, TaltatroDefinition.DEFAULT_TIMEOUT);
 				if (!error.isOk()) {
 					// Something happened when net access.
 					return error;
@@ -201,7 +201,7 @@ namespace FenriRix
 
 				error.Code = resultObj.Code;
 
-				if (resultObj.Code != 0) {
+				if (resultObj.Code != TaltatroError.OK) {
 					if (resultObj.Code == CloudStorageDBHelper.DROITOKENINVALID) {
 						TaltatroUser.cleanUp ();
 					}
@@ -248,7 +248,7 @@ namespace FenriRix
 
 			String uri = String.Format ("{0}/{1}", isUser ? TaltatroRESTfulAPIDefinition.USERS : TaltatroRESTfulAPIDefinition.GROUPS, id);
            
-            String re = RemoteServiceHelper.callServer(uri, "DELETE", null, error, 15000);
+            String re = RemoteServiceHelper.callServer(uri, "DELETE", null, error, TaltatroDefinition.DEFAULT_TIMEOUT);
 
             if (!error.isOk())
             {
@@ -263,7 +263,7 @@ namespace FenriRix
 
                 error.Code = resultObj.Code;
 
-                if (resultObj.Code != 0)
+                if (resultObj.Code != TaltatroError.OK)
                 {
                     if (resultObj.Code == CloudStorageDBHelper.DROITOKENINVALID)
                     {

@@ -74,7 +74,7 @@ namespace FenriRix
 			JsonObject body = new JsonObject();
 			body.Add("$inc", inc);
 			string resource = string.Format("{0}/{1}/{2}", TaltatroRESTfulAPIDefinition.CRUD, tableName, objectId);
-			JsonObject reply = callServerWithJsonBack(resource, TaltatroRESTfulAPIDefinition.PATCH, body.ToString(), error, 15000);
+			JsonObject reply = callServerWithJsonBack(resource, TaltatroRESTfulAPIDefinition.PATCH, body.ToString(), error, TaltatroDefinition.DEFAULT_TIMEOUT);
 			if (reply == null || (error != null && !error.isOk()))
 				return null;
 			return reply.getJsonObject("Result");
@@ -82,13 +82,13 @@ namespace FenriRix
 
 		public static ServerLoginOutput login(ServerLoginBody body, TaltatroError error)
 		{
-			JsonObject reply = callJson(TaltatroRESTfulAPIDefinition.USER_LOGIN, TaltatroRESTfulAPIDefinition.POST, body.json.ToString(), null, error, 15000, false);
+			JsonObject reply = callJson(TaltatroRESTfulAPIDefinition.USER_LOGIN, TaltatroRESTfulAPIDefinition.POST, body.json.ToString(), null, error, TaltatroDefinition.DEFAULT_TIMEOUT, false);
 			if (reply == null)
 				return null;
 			ServerLoginOutput output = new ServerLoginOutput();
 			output.code = reply.getInt("Code");
 			JsonObject result = reply.getJsonObject("Result");
-			if (output.code == 0 && result != null) {
+			if (output.code == TaltatroError.OK && result != null) {
 				output.token = result.getString("Token");
 				output.expired = TaltatroDateUtils.fromIso8601(result.getString("ExpireAt"));
 				output.data = result.getJsonObject("User");
@@ -98,14 +98,14 @@ namespace FenriRix
 
 		public static ServerSignupOutput signup(ServerSignupBody body, TaltatroError error)
 		{
-			JsonObject reply = callJson(TaltatroRESTfulAPIDefinition.USER_SIGNUP, TaltatroRESTfulAPIDefinition.POST, body.json.ToString(), null, error, 15000, false);
+			JsonObject reply = callJson(TaltatroRESTfulAPIDefinition.USER_SIGNUP, TaltatroRESTfulAPIDefinition.POST, body.json.ToString(), null, error, TaltatroDefinition.DEFAULT_TIMEOUT, false);
 			if (reply == null)
 				return null;
 			ServerSignupOutput output = new ServerSignupOutput();
 			output.code = reply.getInt("Code");
 			output.ticket = reply.getString("Ticket");
 			JsonObject result = reply.getJsonObject("Result");
-			if (output.code == 0 && result != null) {
+			if (output.code == TaltatroError.OK && result != null) {
 				output.token = result.getString("Token");
 				output.expired = TaltatroDateUtils.fromIso8601(result.getString("ExpireAt"));
 			}
@@ -114,7 +114,7 @@ namespace FenriRix
 
 		public static ServerLogoutOutput logout(ServerLogoutBody body, TaltatroError error)
 		{
-			JsonObject reply = callJson(TaltatroRESTfulAPIDefinition.USER_LOGOUT, TaltatroRESTfulAPIDefinition.POST, body.json.ToString(), body.json.getString("Token"), error, 15000, false);
+			JsonObject reply = callJson(TaltatroRESTfulAPIDefinition.USER_LOGOUT, TaltatroRESTfulAPIDefinition.POST, body.json.ToString(), body.json.getString("Token"), error, TaltatroDefinition.DEFAULT_TIMEOUT, false);
 			if (reply == null)
 				return null;
 			ServerLogoutOutput output = new ServerLogoutOutput();
@@ -150,7 +150,7 @@ namespace FenriRix
 
 		private static RestfulOutput callRestful(string resource, string method, string data, string sessionToken, TaltatroError error)
 		{
-			JsonObject reply = callJson(resource, method, data, sessionToken, error, 15000, false);
+			JsonObject reply = callJson(resource, method, data, sessionToken, error, TaltatroDefinition.DEFAULT_TIMEOUT, false);
 			if (reply == null)
 				return null;
 			RestfulOutput output = new RestfulOutput();
@@ -238,7 +238,7 @@ namespace FenriRix
 		{
 			public bool isSuccess()
 			{
-				return code == 0;
+				return code == TaltatroError.OK;
 			}
 		}
 	}

@@ -27,7 +27,7 @@ namespace FenriRix
 			StringBuilder url = new StringBuilder();
 			url.AppendFormat ("{0}/{1}", TaltatroRESTfulAPIDefinition.DROICLOUDCACHE, Utils.URLEncode (key));
 
-			string ret = RemoteServiceHelper.callServer (url.ToString (), TaltatroRESTfulAPIDefinition.GET, null, innerError, 15000);
+			string ret = RemoteServiceHelper.callServer (url.ToString (), TaltatroRESTfulAPIDefinition.GET, null, innerError, TaltatroDefinition.DEFAULT_TIMEOUT);
 			if (innerError != null && !innerError.isOk ()) {
 				TaltatroLog.e(innerError.ToString());
 				if (error != null)
@@ -128,7 +128,7 @@ namespace FenriRix
 			StringBuilder url = new StringBuilder();
 			url.AppendFormat("{0}/{1}", TaltatroRESTfulAPIDefinition.DROICLOUDCACHE, Utils.URLEncode(key));
 
-			string ret = RemoteServiceHelper.callServer (url.ToString (), TaltatroRESTfulAPIDefinition.PUT, value, error, 15000);
+			string ret = RemoteServiceHelper.callServer (url.ToString (), TaltatroRESTfulAPIDefinition.PUT, value, error, TaltatroDefinition.DEFAULT_TIMEOUT);
 			if (error != null && !error.isOk ()) {
 				TaltatroLog.e(error.ToString());
 				return error;
@@ -216,7 +216,7 @@ namespace FenriRix
 			StringBuilder url = new StringBuilder();
 			url.AppendFormat("{0}/{1}", TaltatroRESTfulAPIDefinition.DROICLOUDCACHE, Utils.URLEncode(key));
 			
-			string ret = RemoteServiceHelper.callServer (url.ToString (), TaltatroRESTfulAPIDefinition.DELETE, null, error, 15000);
+			string ret = RemoteServiceHelper.callServer (url.ToString (), TaltatroRESTfulAPIDefinition.DELETE, null, error, TaltatroDefinition.DEFAULT_TIMEOUT);
 			if (error != null && !error.isOk ()) {
 				TaltatroLog.e(error.ToString());
 				return error;

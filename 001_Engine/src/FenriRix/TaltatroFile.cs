@@ -244,7 +244,7 @@ namespace FenriRix
 					}
 
 					long tickStop = Utils.GetUTCNowTimeStamp();
-					if (((tickStop - tickStart) >= 15000)) {
+					if (((tickStop - tickStart) >= TaltatroDefinition.DEFAULT_TIMEOUT)) {
 						hookData.clientStatus = NetworkData.CLIENT_STATUS_TIMEOUT;
 					}
 
@@ -252,7 +252,7 @@ namespace FenriRix
 						TaltatroLog.e(string.Format("Download file failed. Code is {0}, Message is {1}", error.Code, error.AppendedMessage));
 					else
 					{
-						hookData.clientStatus = 0;
+						hookData.clientStatus = NetworkData.CLIENT_STATUS_OK;
 						data = holder.target as byte[];
 						string newMD5 = computeMD5(data);
 						if (newMD5 != MD5)
@@ -324,7 +324,7 @@ namespace FenriRix
 
 			string path = string.Format("{0}/{1}", TaltatroRESTfulAPIDefinition.FILE_SERVICE, this.ObjectId);
 			
-			SimpleJson.JsonObject responseObject = RemoteServiceHelper.callServerWithJsonBack (path, TaltatroRESTfulAPIDefinition.GET, "", error, 15000);
+			SimpleJson.JsonObject responseObject = RemoteServiceHelper.callServerWithJsonBack (path, TaltatroRESTfulAPIDefinition.GET, "", error, TaltatroDefinition.DEFAULT_TIMEOUT);
 
 			if (!error.isOk ())
 				return null;
@@ -453,7 +453,7 @@ namespace FenriRix
 					writeJson.Add("MD5", MD5);
 					string path = string.Format ("{0}/{1}", TaltatroRESTfulAPIDefinition.FILE_SERVICE, ObjectId);
 					string reqStr = SimpleJson.SimpleJson.SerializeObject(writeJson);
-					JsonObject responseObject = RemoteServiceHelper.callServerWithJsonBack(path, TaltatroRESTfulAPIDefinition.PUT, reqStr, error, 15000);
+					JsonObject responseObject = RemoteServiceHelper.callServerWithJsonBack(path, TaltatroRESTfulAPIDefinition.PUT, reqStr, error, TaltatroDefinition.DEFAULT_TIMEOUT);
 
 					if (!error.isOk ())
 						return error;
@@ -488,7 +488,7 @@ namespace FenriRix
 					}
 
 					long tickStop = Utils.GetUTCNowTimeStamp();
-					if (((tickStop - tickStart) >= 15000)) {
+					if (((tickStop - tickStart) >= TaltatroDefinition.DEFAULT_TIMEOUT)) {
 						hookData.clientStatus = NetworkData.CLIENT_STATUS_TIMEOUT;
 					}
 
@@ -641,7 +641,7 @@ namespace FenriRix
 						error.Code = json.getInt("Code");
 						error.AppendedMessage = "";
 
-						if (error.Code == 0) {
+						if (error.Code == TaltatroError.OK) {
 							JsonObject res = json.getJsonObject("Result");
 							string fid = res.getString("FId");
 							sbFid.Append(fid);
@@ -952,7 +952,7 @@ namespace FenriRix
 				TaltatroFileCacheManager.sharedInstance().remove (MD5, ObjectId, Name);
 				string postPath = string.Format("{0}/{1}", TaltatroRESTfulAPIDefinition.FILE_SERVICE, ObjectId);
 				TaltatroError error = new TaltatroError();
-				JsonObject responseObject = RemoteServiceHelper.callServerWithJsonBack(postPath, TaltatroRESTfulAPIDefinition.DELETE, "", error, 15000);
+				JsonObject responseObject = RemoteServiceHelper.callServerWithJsonBack(postPath, TaltatroRESTfulAPIDefinition.DELETE, "", error, TaltatroDefinition.DEFAULT_TIMEOUT);
 				TaltatroLog.d(error.ToString());
 				return error;
 			}

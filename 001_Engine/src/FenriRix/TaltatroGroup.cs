@@ -113,7 +113,7 @@ namespace FenriRix
 			TaltatroError error = new TaltatroError ();
 
 			string url = string.Format ("{0}/{1}?name=true", TaltatroRESTfulAPIDefinition.GROUPS, GroupName);
-			string retStr = RemoteServiceHelper.callServer (url, "GET", null, error, 15000);
+			string retStr = RemoteServiceHelper.callServer (url, "GET", null, error, TaltatroDefinition.DEFAULT_TIMEOUT);
 			if (!error.isOk ()) {
 				return error;	
 			}
@@ -122,7 +122,7 @@ namespace FenriRix
 				SimpleJson.JsonObject retJson = (SimpleJson.JsonObject)SimpleJson.SimpleJson.DeserializeObject (retStr);
 
 				int code = retJson.getInt ("Code");
-				if (code != 0) {
+				if (code != TaltatroError.OK) {
 					return new TaltatroError (code, "Fetch relation fail.");
 				}
 		
@@ -206,7 +206,7 @@ namespace FenriRix
 			
 			string url = string.Format("{0}/{1}/parent", (type == 0)?TaltatroRESTfulAPIDefinition.USERS : TaltatroRESTfulAPIDefinition.GROUPS, objectId);
 			TaltatroError e = new TaltatroError ();
-			string retStr = RemoteServiceHelper.callServer (url, "GET", null, e, 15000);
+			string retStr = RemoteServiceHelper.callServer (url, "GET", null, e, TaltatroDefinition.DEFAULT_TIMEOUT);
 			if (!e.isOk ()) {
 				if (error != null)
 					error.copy(e);
@@ -216,7 +216,7 @@ namespace FenriRix
 			SimpleJson.JsonObject retJson = (SimpleJson.JsonObject)SimpleJson.SimpleJson.DeserializeObject (retStr);
 
 			int code = retJson.getInt ("Code");
-			if (code != 0) {
+			if (code != TaltatroError.OK) {
 				if (error != null)
 				{
 					error.Code = code;

@@ -191,7 +191,7 @@ namespace FenriRix {
 			if (!error.isOk ()) {
 				return default (T);
 			}
-			if (output.code != 0 || output.token == null) {
+			if (output.code != TaltatroError.OK || output.token == null) {
 				if(output.code == LOGIN_USER_NOT_EXISTS)
 					error.Code = TaltatroError.USER_NOT_EXISTS;
 				else if(output.code == LOGIN_USER_WRONG_PASSWORD)
@@ -389,7 +389,7 @@ namespace FenriRix {
 			if(!error.isOk()) {
 				return error;
 			}
-			if(output.code == 0) {
+			if(output.code == TaltatroError.OK) {
 				TaltatroUser user = (TaltatroUser)TaltatroUser.fromJson(output.data, GetType ());
 				if(user == null) {
 					return new TaltatroError(TaltatroError.ERROR, "No user result.");
@@ -414,7 +414,7 @@ namespace FenriRix {
 				if(!error.isOk()) {
 					return error;
 				}
-				if(soutput.code != 0) {
+				if(soutput.code != TaltatroError.OK) {
 					int code = soutput.code;
 					if(code == DB_RECORD_CONFLICT || code == SIGNUP_USER_EXISTS) code = TaltatroError.USER_ALREADY_EXISTS;
 					error.Code = code;
@@ -505,7 +505,7 @@ namespace FenriRix {
 			RemoteServiceHelper.RestfulOutput output = RemoteServiceHelper.changePassword(oldPassword, newPassword, getSessionToken(), error);
 			if(!error.isOk()) return error;
 			else {
-				if(output.code != 0) {
+				if(output.code != TaltatroError.OK) {
 					error.Code = output.code;
 					error.AppendedMessage = "Ticket: " + output.ticket;
 				}
@@ -611,7 +611,7 @@ namespace FenriRix {
 					if(!error.isOk()) {
 						return error;
 					}
-					if(output.code != 0) {
+					if(output.code != TaltatroError.OK) {
 						int code = output.code;
 						if(code == DB_RECORD_CONFLICT || code == SIGNUP_USER_EXISTS) code = TaltatroError.USER_ALREADY_EXISTS;
 						error.Code = code;
@@ -1089,12 +1089,12 @@ namespace FenriRix {
 			jsonBody.Add("UserId", userId);
 			jsonBody.Add("ContactType", type.ToString());
 			TaltatroError error = new TaltatroError();
-			string result = RemoteServiceHelper.callServer(TaltatroRESTfulAPIDefinition.USER_RESET_PWD, TaltatroRESTfulAPIDefinition.POST, jsonBody.ToString(), error, 15000);
+			string result = RemoteServiceHelper.callServer(TaltatroRESTfulAPIDefinition.USER_RESET_PWD, TaltatroRESTfulAPIDefinition.POST, jsonBody.ToString(), error, TaltatroDefinition.DEFAULT_TIMEOUT);
 			if(!error.isOk()) return error;
 			else {
 				jsonBody = (JsonObject)SimpleJson.SimpleJson.DeserializeObject(result);
 				int code = jsonBody.getInt("Code");
-				if(code != 0) {
+				if(code != TaltatroError.OK) {
 					error.Code = code;
 					error.AppendedMessage = "Reset password fail.";
 					return error;
@@ -1139,12 +1139,12 @@ namespace FenriRix {
 			jsonBody.Add("Passcode", pinCode);
 			jsonBody.Add("Password", EncryptHelper.sha256(newPassword));
 			TaltatroError error = new TaltatroError();
-			string result = RemoteServiceHelper.callServer(TaltatroRESTfulAPIDefinition.USER_CONFIRM_RESET_PWD, TaltatroRESTfulAPIDefinition.POST, jsonBody.ToString(), error, 15000);
+			string result = RemoteServiceHelper.callServer(TaltatroRESTfulAPIDefinition.USER_CONFIRM_RESET_PWD, TaltatroRESTfulAPIDefinition.POST, jsonBody.ToString(), error, TaltatroDefinition.DEFAULT_TIMEOUT);
 			if(!error.isOk()) return error;
 			else {
 				jsonBody = (JsonObject)SimpleJson.SimpleJson.DeserializeObject(result);
 				int code = jsonBody.getInt("Code");
-				if(code != 0) {
+				if(code != TaltatroError.OK) {
 					error.Code = code;
 					error.AppendedMessage = "Reset password fail.";
 					return error;
@@ -1196,12 +1196,12 @@ namespace FenriRix {
 			jsonBody.Add("ContactType", type.ToString());
 			jsonBody.Add("Contact", contact);
 			TaltatroError error = new TaltatroError();
-			string result = RemoteServiceHelper.callServer(TaltatroRESTfulAPIDefinition.USER_REQUEST_LOGIN_OTP, TaltatroRESTfulAPIDefinition.POST, jsonBody.ToString(), error, 15000);
+			string result = RemoteServiceHelper.callServer(TaltatroRESTfulAPIDefinition.USER_REQUEST_LOGIN_OTP, TaltatroRESTfulAPIDefinition.POST, jsonBody.ToString(), error, TaltatroDefinition.DEFAULT_TIMEOUT);
 			if(!error.isOk()) return error;
 			else {
 				jsonBody = (JsonObject)SimpleJson.SimpleJson.DeserializeObject(result);
 				int code = jsonBody.getInt("Code");
-				if(code != 0) {
+				if(code != TaltatroError.OK) {
 					error.Code = code;
 					error.AppendedMessage = "Reset password fail.";
 					return error;
@@ -1285,7 +1285,7 @@ namespace FenriRix {
 			if (!error.isOk ()) {
 				return default (T);
 			}
-			if (output.code != 0 || output.token == null) {
+			if (output.code != TaltatroError.OK || output.token == null) {
 				if(output.code == LOGIN_USER_NOT_EXISTS)
 					error.Code = TaltatroError.USER_NOT_EXISTS;
 				else if(output.code == LOGIN_USER_WRONG_PASSWORD)
