@@ -64,8 +64,7 @@ namespace FenriRix
 		}					
 
 		static string getTimeTag(){			
-			String timeTag = TaltatroDateUtils.toIso8601(System.DateTime.UtcNow);
-			return timeTag;
+			return TaltatroDateUtils.toIso8601(System.DateTime.UtcNow);
 		}
 	}
 }
